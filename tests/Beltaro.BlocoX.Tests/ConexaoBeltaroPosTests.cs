@@ -1,0 +1,20 @@
+using System.Data.SqlClient;
+using Xunit;
+
+namespace Beltaro.BlocoX.Tests
+{
+    public class ConexaoBeltaroPosTests
+    {
+        [Fact]
+        public void ConnectionString_LoginSqlOuAutenticacaoDoWindows()
+        {
+            ConexaoBeltaroPos conexao = new ConexaoBeltaroPos(new DadosAcesso());
+
+            SqlConnectionStringBuilder login = new SqlConnectionStringBuilder(conexao.ConnectionString(false, "pos", "segredo", "servidor", "LOJA"));
+            Assert.Equal(("pos", "segredo", "servidor", "LOJA", 4096, false), (login.UserID, login.Password, login.DataSource, login.InitialCatalog, login.PacketSize, login.IntegratedSecurity));
+
+            SqlConnectionStringBuilder windows = new SqlConnectionStringBuilder(conexao.ConnectionString(true, "pos", "segredo", "servidor", "LOJA"));
+            Assert.Equal(("", "", "servidor", "LOJA", 4096, true), (windows.UserID, windows.Password, windows.DataSource, windows.InitialCatalog, windows.PacketSize, windows.IntegratedSecurity));
+        }
+    }
+}
