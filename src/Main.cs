@@ -181,7 +181,7 @@ namespace Beltaro.BlocoX
                 else
                 {
                     //colocar a data para a qual esse equipamento não tem informação
-                    strDtInicioRz = _dadosAcesso.dtInicioRz.AddDays(-1).ToString("yyyy-MM-dd");
+                    strDtInicioRz = _dadosAcesso.dtInicioRz.ToString("yyyy-MM-dd");
                 }
 
                 strSelect = "SELECT *FROM DBO.LOJA_CONTROLE_FISCAL WHERE ID_EQUIPAMENTO = '" + _dadosAcesso.stIdEquipamento + "' AND CODIGO_FILIAL = '" + _dadosAcesso.strCodFilial + "' AND  DATA_FISCAL >= '" + strDtInicioRz + "'";
@@ -319,7 +319,6 @@ namespace Beltaro.BlocoX
                         idTerminal = GS.proximoTerminal();
                         if (intLock == 0 && Convert.ToInt32(_dadosAcesso.strTerminal) == idTerminal)
                         {
-                            _dadosAcesso.dtdataMes = _dadosAcesso.dtdataMes.AddMonths(1);
                             strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_ESTOQUE '" + _dadosAcesso.strCodFilial + "', '" + _dadosAcesso.dtdataMes.ToString("yyyy-MM-dd") + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
                             go.LoadInsert(strUpdate);
                             SpGetAppLock gs = new SpGetAppLock(_dadosAcesso);
@@ -553,7 +552,7 @@ namespace Beltaro.BlocoX
             
             string connectionString = listaObjetos.connectionString;
             string caminho = Directory.GetCurrentDirectory();
-            string caminhoArquivo = caminho + "\\BlocoX";
+            string caminhoArquivo = Path.Combine(caminho, "BlocoX");
 
             if (!Directory.Exists(caminhoArquivo))
             {
@@ -592,7 +591,7 @@ namespace Beltaro.BlocoX
                     string intRetorno = _dadosAcesso.strCrz.ToString();
                     intRetorno = intRetorno.PadLeft(4, '0');
 
-                    string arquivoRetorno = caminhoArquivo + "\\RZ" + cnpj + _dadosAcesso.stIdEquipamento + ano + mes + intRetorno + ".xml";
+                    string arquivoRetorno = Path.Combine(caminhoArquivo, "RZ" + cnpj + _dadosAcesso.stIdEquipamento + ano + mes + intRetorno + ".xml");
                     using (FileStream fs = File.Create(arquivoRetorno))
                     {
                         byte[] info = new UTF8Encoding(true).GetBytes(retorno);
@@ -696,7 +695,7 @@ namespace Beltaro.BlocoX
                     // Pega o mes de referência do Estoque
                     string mes = m1.DataReferencia.Month.ToString().PadLeft(2, '0');
 
-                    string arquivoRetorno = caminhoArquivo + "\\ES" + cnpj + ano + mes + ".xml";
+                    string arquivoRetorno = Path.Combine(caminhoArquivo, "ES" + cnpj + ano + mes + ".xml");
                     using (FileStream fs = File.Create(arquivoRetorno))
                     {
                         byte[] info = new UTF8Encoding(true).GetBytes(retorno);
