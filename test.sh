@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Builds the library and runs its tests.
+# Starts the stand-ins (stubs/up.sh), builds and runs the tests, then stops the stubs program.
 set -euo pipefail
 cd "$(dirname "$0")"
+bash stubs/up.sh
+trap 'kill "$(cat stubs/stubs.pid)" 2>/dev/null || true' EXIT
 dotnet test tests/Beltaro.BlocoX.Tests
