@@ -16,6 +16,7 @@ namespace Beltaro.BlocoX.Stubs
         static void Main()
         {
             string pg = "Host=" + Config("PG_HOST", "127.0.0.1") + ";Port=" + Config("PG_PORT", "5432") + ";Pooling=false";
+            Task.Run(() => new Sefaz().Atender(int.Parse(Config("SEFAZ_PORT", "8090"))));
             TcpListener tds = new TcpListener(IPAddress.Loopback, int.Parse(Config("TDS_PORT", "1433")));
             tds.Start();
             Console.WriteLine("SQL Server stand-in on " + tds.LocalEndpoint);

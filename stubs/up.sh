@@ -28,10 +28,10 @@ if [ "${1:-}" = "--sample" ]; then
     psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U blocox -d blocox -f sample.sql
 fi
 
-dotnet build -nologo -v q -o bin/stubs Stubs.csproj
+if ! saida=$(dotnet build -nologo -v q -o bin/stubs Stubs.csproj 2>&1); then echo "$saida"; exit 1; fi
 nohup dotnet bin/stubs/Stubs.dll > stubs.log 2>&1 &
 echo $! > stubs.pid
-for porta in "${TDS_PORT:-1433}"; do
+for porta in "${TDS_PORT:-1433}" "${SEFAZ_PORT:-8090}"; do
     for _ in $(seq 60); do
         (exec 3<>"/dev/tcp/127.0.0.1/$porta") 2>/dev/null && break
         sleep 1

@@ -14,6 +14,11 @@ namespace Beltaro.BlocoX.Tests
         public const string Filial = "000001";
         public const string Terminal = "001";
         public const string Equipamento = "BE091210100011223344";
+        private static int limpezas;
+        /// <summary>
+        /// A new CNPJ for each clean store, as the SEFAZ stand-in remembers every file it accepted.
+        /// </summary>
+        public static string Cnpj;
         public static readonly string Servidor = "127.0.0.1," + (Environment.GetEnvironmentVariable("TDS_PORT") ?? "1433");
 
         public static SqlConnection Abrir()
@@ -25,10 +30,11 @@ namespace Beltaro.BlocoX.Tests
 
         public static void Limpar(string credenciamentoUf = "SC0123456789")
         {
+            Cnpj = "9" + DateTime.Now.ToString("MMddHHmmss") + (++limpezas).ToString("D3");
             using (SqlConnection c = Abrir())
             {
                 c.Execute("TRUNCATE LOJA_IMPRESSORAS_FISCAIS, LOJA_CONTROLE_FISCAL, BLOCOX_CONTROLE_GERA_XML, BLOCOX_XML, BLOCOX_LOG_ENVIO_RETORNO, ESTOQUE_PRODUTOS RESTART IDENTITY");
-                c.Execute("INSERT INTO LOJA_IMPRESSORAS_FISCAIS (CODIGO_FILIAL, TERMINAL, ID_EQUIPAMENTO, CNPJ_ESTABELECIMENTO, IE_ESTABELECIMENTO, CREDENCIAMENTO_UF) VALUES (@Filial, @Terminal, @Equipamento, '12345678000195', '123456789', @credenciamentoUf)", new { Filial, Terminal, Equipamento, credenciamentoUf });
+                c.Execute("INSERT INTO LOJA_IMPRESSORAS_FISCAIS (CODIGO_FILIAL, TERMINAL, ID_EQUIPAMENTO, CNPJ_ESTABELECIMENTO, IE_ESTABELECIMENTO, CREDENCIAMENTO_UF) VALUES (@Filial, @Terminal, @Equipamento, @Cnpj, '123456789', @credenciamentoUf)", new { Filial, Terminal, Equipamento, Cnpj, credenciamentoUf });
                 c.Execute("INSERT INTO ESTOQUE_PRODUTOS (CODIGO_FILIAL, PRODUTO, DESC_PRODUTO, UNIDADE, ESTOQUE) VALUES (@Filial, '1001', 'CAMISETA', 'UN', 12)", new { Filial });
             }
         }

@@ -84,7 +84,7 @@ namespace Beltaro.BlocoX.Tests
             using (SqlConnection c = Banco.Abrir())
             {
                 Assert.Equal(new[] { "EM2", "RZ2" }, c.Query<string>("SELECT TIPO_ARQUIVO || SITUACAO FROM BLOCOX_CONTROLE_GERA_XML ORDER BY TIPO_ARQUIVO"));
-                Assert.Equal(2, c.ExecuteScalar<int>("SELECT COUNT(*) FROM BLOCOX_XML WHERE XML_ARQUIVO LIKE '%<Cnpj>12345678000195</Cnpj>%'"));
+                Assert.Equal(2, c.ExecuteScalar<int>("SELECT COUNT(*) FROM BLOCOX_XML WHERE XML_ARQUIVO LIKE @xml", new { xml = "%<Cnpj>" + Banco.Cnpj + "</Cnpj>%" }));
             }
         }
 
