@@ -23,7 +23,7 @@ namespace Beltaro.BlocoX.Stubs
             while (true)
             {
                 TcpClient cliente = tds.AcceptTcpClient();
-                Task.Run(() => new SessaoTds(cliente, pg).Atender());
+                new Thread(new SessaoTds(cliente, pg).Atender).Start();
             }
         }
     }

@@ -21,6 +21,7 @@ namespace Beltaro.BlocoX.Stubs
         public SessaoTds(TcpClient cliente, string pgBase)
         {
             this.cliente = cliente;
+            this.cliente.NoDelay = true;
             this.rede = cliente.GetStream();
             this.pgBase = pgBase;
         }
