@@ -87,9 +87,7 @@ namespace Beltaro.BlocoX.Stubs
                         i += 2;
                         if (i < s.Count && t[s[i]] == "(")
                         {
-                            while (t[s[i++]] != ")")
-                            {
-                            }
+                            i = s.FindIndex(i, p => t[p] == ")") + 1;
                         }
                         if (executar)
                         {
