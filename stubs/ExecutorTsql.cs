@@ -19,9 +19,19 @@ namespace Beltaro.BlocoX.Stubs
         public List<object[]> Linhas = new List<object[]>();
         public long Afetadas;
 
+        private readonly Dictionary<int, int> escalas = new Dictionary<int, int>();
+
+        /// <summary>
+        /// The scale of a DECIMAL column: the largest of its values'.
+        /// </summary>
         public int Escala(int coluna)
         {
-            return Linhas.Select(l => l[coluna] == null ? 0 : (decimal.GetBits((decimal)l[coluna])[3] >> 16) & 0xFF).DefaultIfEmpty(0).Max();
+            if (!escalas.TryGetValue(coluna, out int escala))
+            {
+                escala = Linhas.Select(l => l[coluna] == null ? 0 : (decimal.GetBits((decimal)l[coluna])[3] >> 16) & 0xFF).DefaultIfEmpty(0).Max();
+                escalas[coluna] = escala;
+            }
+            return escala;
         }
     }
 
