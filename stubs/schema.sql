@@ -154,6 +154,11 @@ BEGIN
     END IF;
 END $$;
 
+-- What both files carry first: the establishment and the PAF-ECF.
+CREATE FUNCTION BLOCOX_XML_CABECALHO(p_ie varchar, p_cnpj varchar, p_credenciamento varchar, p_versao varchar) RETURNS xml LANGUAGE sql IMMUTABLE
+AS $$ SELECT xmlconcat(xmlelement(name "Estabelecimento", xmlforest(p_ie AS "Ie", p_cnpj AS "Cnpj")),
+    xmlelement(name "PafEcf", xmlforest(p_credenciamento AS "NumeroCredenciamento", p_versao AS "Versao"))) $$;
+
 -- The Redução Z file of one day of an ECF.
 CREATE PROCEDURE LX_BLOCOX_GERA_XML_REDUCAOZ(p_cro int, p_crz int, p_data date, p_id_equipamento varchar, p_codigo_filial varchar, p_terminal varchar, p_versao varchar, p_credenciamento varchar)
 LANGUAGE plpgsql AS $$
@@ -162,8 +167,7 @@ DECLARE
 BEGIN
     SELECT '<?xml version="1.0" encoding="UTF-8"?>' || chr(10) || xmlelement(name "ReducaoZ", xmlattributes('1.0' AS "Versao"),
         xmlelement(name "Mensagem",
-            xmlelement(name "Estabelecimento", xmlforest(f.IE_ESTABELECIMENTO AS "Ie", f.CNPJ_ESTABELECIMENTO AS "Cnpj")),
-            xmlelement(name "PafEcf", xmlforest(p_credenciamento AS "NumeroCredenciamento", p_versao AS "Versao")),
+            BLOCOX_XML_CABECALHO(f.IE_ESTABELECIMENTO, f.CNPJ_ESTABELECIMENTO, p_credenciamento, p_versao),
             xmlelement(name "Ecf", xmlforest(p_id_equipamento AS "NumeroFabricacao"),
                 xmlelement(name "DadosReducaoZ", xmlforest(to_char(p_data, 'YYYY-MM-DD') AS "DataReferencia", p_crz AS "CRZ", p_cro AS "CRO",
                     c.TOTAL_BRUTO AS "VendaBrutaDiaria", c.GT_FINAL AS "GT")))))::text
@@ -184,8 +188,7 @@ DECLARE
 BEGIN
     SELECT '<?xml version="1.0" encoding="UTF-8"?>' || chr(10) || xmlelement(name "Estoque", xmlattributes('1.0' AS "Versao"),
         xmlelement(name "Mensagem",
-            xmlelement(name "Estabelecimento", xmlforest(f.IE_ESTABELECIMENTO AS "Ie", f.CNPJ_ESTABELECIMENTO AS "Cnpj")),
-            xmlelement(name "PafEcf", xmlforest(p_credenciamento AS "NumeroCredenciamento", p_versao AS "Versao")),
+            BLOCOX_XML_CABECALHO(f.IE_ESTABELECIMENTO, f.CNPJ_ESTABELECIMENTO, p_credenciamento, p_versao),
             xmlelement(name "DadosEstoque",
                 xmlforest(to_char(v_inicio, 'YYYY-MM-DD') AS "DataReferenciaInicial", to_char(v_inicio + interval '1 month' - interval '1 day', 'YYYY-MM-DD') AS "DataReferenciaFinal"),
                 xmlelement(name "Produtos", (SELECT xmlagg(xmlelement(name "Produto", xmlforest(e.PRODUTO AS "Codigo", e.DESC_PRODUTO AS "Descricao",
