@@ -229,7 +229,7 @@ namespace Beltaro.BlocoX.Stubs
             if (procedimento == "SP_GETAPPLOCK" || procedimento == "SP_RELEASEAPPLOCK")
             {
                 Dictionary<string, object> argumentos = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                for (int i = a + 1; i + 2 < b + 1; i++)
+                for (int i = a + 1; i + 2 < b; i++)
                 {
                     if (t[s[i]].StartsWith("@") && t[s[i + 1]] == "=")
                     {

@@ -219,7 +219,7 @@ namespace Beltaro.BlocoX.Stubs
         }
 
         /// <summary>
-        /// sp_executesql: the statement, then its parameters by name.
+        /// sp_executesql: the statement, the parameters' declaration (not needed here), then the parameters by name.
         /// </summary>
         private void Rpc(byte[] d)
         {
@@ -235,20 +235,24 @@ namespace Beltaro.BlocoX.Stubs
                 p += nome * 2;
             }
             p += 2;
-            List<(string, NpgsqlParameter)> parametros = new List<(string, NpgsqlParameter)>();
-            while (p < d.Length)
+            string comando = null;
+            Dictionary<string, NpgsqlParameter> variaveis = new Dictionary<string, NpgsqlParameter>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; p < d.Length; i++)
             {
                 int n = d[p++];
                 string nomeParametro = Encoding.Unicode.GetString(d, p, n * 2);
                 p += n * 2 + 1;
-                parametros.Add((nomeParametro, LerValor(d, ref p)));
+                NpgsqlParameter valor = LerValor(d, ref p);
+                if (i == 0)
+                {
+                    comando = (string)valor.Value;
+                }
+                else if (i > 1)
+                {
+                    variaveis[nomeParametro] = valor;
+                }
             }
-            Dictionary<string, NpgsqlParameter> variaveis = new Dictionary<string, NpgsqlParameter>(StringComparer.OrdinalIgnoreCase);
-            foreach ((string nomeParametro, NpgsqlParameter valor) in parametros.Skip(2))
-            {
-                variaveis[nomeParametro] = valor;
-            }
-            Executar((string)parametros[0].Item2.Value, variaveis, true);
+            Executar(comando, variaveis, true);
         }
 
         private static NpgsqlParameter Parametro(NpgsqlDbType tipo, object valor)
