@@ -181,7 +181,7 @@ namespace Beltaro.BlocoX
                 else
                 {
                     //colocar a data para a qual esse equipamento não tem informação
-                    strDtInicioRz = _dadosAcesso.dtInicioRz.ToString("yyyy-MM-dd");
+                    strDtInicioRz = _dadosAcesso.dtInicioRz.AddDays(-1).ToString("yyyy-MM-dd");
                 }
 
                 strSelect = "SELECT *FROM DBO.LOJA_CONTROLE_FISCAL WHERE ID_EQUIPAMENTO = '" + _dadosAcesso.stIdEquipamento + "' AND CODIGO_FILIAL = '" + _dadosAcesso.strCodFilial + "' AND  DATA_FISCAL >= '" + strDtInicioRz + "'";
@@ -319,6 +319,7 @@ namespace Beltaro.BlocoX
                         idTerminal = GS.proximoTerminal();
                         if (intLock == 0 && Convert.ToInt32(_dadosAcesso.strTerminal) == idTerminal)
                         {
+                            _dadosAcesso.dtdataMes = _dadosAcesso.dtdataMes.AddMonths(1);
                             strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_ESTOQUE '" + _dadosAcesso.strCodFilial + "', '" + _dadosAcesso.dtdataMes.ToString("yyyy-MM-dd") + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
                             go.LoadInsert(strUpdate);
                             SpGetAppLock gs = new SpGetAppLock(_dadosAcesso);

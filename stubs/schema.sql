@@ -134,21 +134,22 @@ SELECT rpad('#' || c.relname, 116, '_') || lpad(to_hex(c.oid::bigint), 12, '0') 
 FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
 WHERE n.nspname LIKE 'pg\_temp\_%' AND c.relkind = 'r';
 
--- Writes a generated file: a new control row (SITUACAO 2) and its XML row, or, for one already there, its new XML
--- and SITUACAO back to 2.
+-- Writes a generated file: a new control row (SITUACAO 2) and its XML row, or, for one already there while its
+-- SITUACAO is 1 (to be rebuilt), its new XML and SITUACAO back to 2; a row at any other SITUACAO is left as it is.
 CREATE PROCEDURE BLOCOX_GRAVA_XML(p_tipo varchar, p_codigo_filial varchar, p_id_equipamento varchar, p_cro int, p_crz int, p_data date, p_xml text)
 LANGUAGE plpgsql AS $$
 DECLARE
     v_id int;
+    v_situacao int;
 BEGIN
-    SELECT ID_BLOCOX INTO v_id FROM BLOCOX_CONTROLE_GERA_XML
+    SELECT ID_BLOCOX, SITUACAO INTO v_id, v_situacao FROM BLOCOX_CONTROLE_GERA_XML
     WHERE TIPO_ARQUIVO = p_tipo AND CODIGO_FILIAL = p_codigo_filial AND ID_EQUIPAMENTO = p_id_equipamento AND DATA_MES = p_data;
     IF v_id IS NULL THEN
         INSERT INTO BLOCOX_CONTROLE_GERA_XML (CODIGO_FILIAL, TIPO_ARQUIVO, ID_EQUIPAMENTO, CRO, CRZ, DATA_MES, SITUACAO, COD_RET_SEFAZ, MSG_RET_SEFAZ, RECIBO)
         VALUES (p_codigo_filial, p_tipo, p_id_equipamento, p_cro, p_crz, p_data, 2, 0, '', '')
         RETURNING ID_BLOCOX INTO v_id;
         INSERT INTO BLOCOX_XML (ID_XML, ID_BLOCOX, CODIGO_FILIAL, XML_ARQUIVO) VALUES (v_id, v_id, p_codigo_filial, p_xml);
-    ELSE
+    ELSIF v_situacao = 1 THEN
         UPDATE BLOCOX_CONTROLE_GERA_XML SET CRO = p_cro, CRZ = p_crz, SITUACAO = 2, DATA_PARA_TRANSFERENCIA = localtimestamp WHERE ID_BLOCOX = v_id;
         UPDATE BLOCOX_XML SET XML_ARQUIVO = p_xml, DATA_PARA_TRANSFERENCIA = localtimestamp WHERE ID_XML = v_id;
     END IF;
@@ -179,7 +180,7 @@ BEGIN
     CALL BLOCOX_GRAVA_XML('RZ', p_codigo_filial, p_id_equipamento, p_cro, p_crz, p_data, v_xml);
 END $$;
 
--- The stock file of the month before p_data.
+-- The stock file of the month before p_data, its row dated the first day of that month.
 CREATE PROCEDURE LX_BLOCOX_GERA_XML_ESTOQUE(p_codigo_filial varchar, p_data date, p_versao varchar, p_credenciamento varchar)
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -198,5 +199,5 @@ BEGIN
     LEFT JOIN LOJA_IMPRESSORAS_FISCAIS f ON f.CODIGO_FILIAL = p_codigo_filial
     ORDER BY f.TERMINAL
     LIMIT 1;
-    CALL BLOCOX_GRAVA_XML('EM', p_codigo_filial, '', 0, 0, p_data, v_xml);
+    CALL BLOCOX_GRAVA_XML('EM', p_codigo_filial, '', 0, 0, v_inicio, v_xml);
 END $$;

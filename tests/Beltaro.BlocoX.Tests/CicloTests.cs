@@ -33,7 +33,7 @@ namespace Beltaro.BlocoX.Tests
             }
             string pasta = Path.Combine(Directory.GetCurrentDirectory(), "BlocoX");
             Assert.Equal(2, Directory.GetFiles(pasta, "RZ" + Banco.Cnpj + "*.xml").Length);
-            Assert.Single(Directory.GetFiles(pasta, "ES" + Banco.Cnpj + "*.xml"));
+            Assert.Equal(new[] { Path.Combine(pasta, "ES" + Banco.Cnpj + hoje.AddMonths(-1).ToString("yyyyMM") + ".xml") }, Directory.GetFiles(pasta, "ES" + Banco.Cnpj + "*.xml"));
             Assert.Equal(new[] { SucessoRZ, SucessoRZ, SucessoEstoque, "" }, new[] { main.MessagePdv(), main.MessagePdv(), main.MessagePdv(), main.MessagePdv() });
         }
 

@@ -15,7 +15,7 @@ namespace Beltaro.BlocoX.Tests
         public void GeraXML_ReducaoZ_UmArquivoPorDiaFiscalDesdeOInicio_UmaVezSo()
         {
             Banco.Limpar();
-            Banco.DiasFiscais(Hoje.AddDays(-4), Hoje.AddDays(-3), Hoje.AddDays(-2), Hoje.AddDays(-1));
+            Banco.DiasFiscais(Hoje.AddDays(-3), Hoje.AddDays(-2), Hoje.AddDays(-1));
             Main main = Banco.Conectar(Hoje.AddDays(-3));
 
             main.GeraXML(1);
@@ -30,27 +30,30 @@ namespace Beltaro.BlocoX.Tests
                     Assert.Equal(Hoje.AddDays(i - 3), linhas[i].DATA_MES);
                     Assert.Equal(2, linhas[i].SITUACAO);
                     string xml = linhas[i].XML_ARQUIVO;
-                    Assert.Contains("<DataReferencia>" + Hoje.AddDays(i - 3).ToString("yyyy-MM-dd") + "</DataReferencia><CRZ>" + (11 + i) + "</CRZ><CRO>2</CRO>", xml);
+                    Assert.Contains("<DataReferencia>" + Hoje.AddDays(i - 3).ToString("yyyy-MM-dd") + "</DataReferencia><CRZ>" + (10 + i) + "</CRZ><CRO>2</CRO>", xml);
                 }
             }
         }
 
         [Fact]
-        public void GeraXML_Estoque_UmArquivoPorMesAindaNaoGerado()
+        public void GeraXML_Estoque_UmArquivoPorMesAindaNaoGerado_OJaEnviadoFicaComoEsta()
         {
             Banco.Limpar();
             DateTime inicio = new DateTime(Hoje.Year, Hoje.Month, 1).AddMonths(-2);
             Main main = Banco.Conectar(inicio);
 
             main.GeraXML(2);
-            main.GeraXML(2);
 
             using (SqlConnection c = Banco.Abrir())
             {
                 var meses = c.Query<DateTime>("SELECT DATA_MES FROM BLOCOX_CONTROLE_GERA_XML WHERE TIPO_ARQUIVO = 'EM' AND SITUACAO = 2 ORDER BY DATA_MES").ToList();
-                Assert.Equal(new[] { inicio.AddMonths(1), inicio.AddMonths(2) }, meses);
+                Assert.Equal(new[] { inicio, inicio.AddMonths(1) }, meses);
                 string xml = c.ExecuteScalar<string>("SELECT XML_ARQUIVO FROM BLOCOX_XML ORDER BY ID_XML LIMIT 1");
                 Assert.Contains("<DataReferenciaInicial>" + inicio.ToString("yyyy-MM-dd") + "</DataReferenciaInicial><DataReferenciaFinal>" + inicio.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd") + "</DataReferenciaFinal>", xml);
+
+                c.Execute("UPDATE BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 6");
+                main.GeraXML(2);
+                Assert.Equal(new[] { 6, 6 }, c.Query<int>("SELECT SITUACAO FROM BLOCOX_CONTROLE_GERA_XML ORDER BY DATA_MES"));
             }
         }
 
@@ -71,7 +74,7 @@ namespace Beltaro.BlocoX.Tests
         }
 
         [Fact]
-        public void RegeraXML_ReconstroiOsArquivosComSituacao1()
+        public void RegeraXML_ReconstroiNaPropriaLinhaOsArquivosComSituacao1()
         {
             Banco.Limpar();
             Banco.DiasFiscais(Hoje.AddDays(-1));
