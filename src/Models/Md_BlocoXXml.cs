@@ -34,7 +34,7 @@ namespace Beltaro.BlocoX.Models
                 // Members of the dynamic row bind at runtime, so a missing column or a value that
                 // cannot convert to the property type throws here and is caught below.
                 md_blocox.ID_XML = lista.ID_XML;
-                md_blocox.ID_BLOCOX = lista.ID_XML;
+                md_blocox.ID_BLOCOX = lista.ID_BLOCOX;
                 md_blocox.CODIGO_FILIAL = lista.CODIGO_FILIAL;
                 md_blocox.XML_ARQUIVO = lista.XML_ARQUIVO;
                 md_blocox.DATA_PARA_TRANSFERENCIA = lista.DATA_PARA_TRANSFERENCIA;
