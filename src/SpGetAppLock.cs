@@ -150,7 +150,7 @@ namespace Beltaro.BlocoX
 
             sql = "DECLARE @RETURN INT " +
                       " SET @RETURN = 0 " +
-                      " If Exists(Select * from Tempdb..SysObjects Where Name Like '%temp_blocox') " +
+                      " If Object_Id('tempdb..#temp_blocox') Is Not Null " +
                         "  BEGIN " +
                           "    SET @RETURN = 1 " +
                           "    END " +
@@ -219,7 +219,7 @@ namespace Beltaro.BlocoX
 
             sql = "DECLARE @RETURN INT " +
                       " SET @RETURN = 0 " +
-                      " If Exists(Select * from Tempdb..SysObjects Where Name Like '%temp_blocox') " +
+                      " If Object_Id('tempdb..#temp_blocox') Is Not Null " +
                         "  BEGIN " +
                           "    SET @RETURN = 1 " +
                           "    END " +
@@ -273,7 +273,7 @@ namespace Beltaro.BlocoX
 
             sql = "DECLARE @RETURN INT " +
                       " SET @RETURN = 0 " +
-                      " If Exists(Select * from Tempdb..SysObjects Where Name Like '%temp_blocox%') " +
+                      " If Object_Id('tempdb..#temp_blocox') Is Not Null " +
                         "  BEGIN " +
                         "     SELECT @RETURN = MIN(CAST(TERMINAL AS INT)) FROM #temp_blocox WHERE COD_FILIAL = @codFilial END " +
                       "SELECT @RETURN AS RESULT ";

@@ -128,6 +128,10 @@ AS $$ SELECT COALESCE(valor, CASE WHEN padrao = '' THEN timestamp '1900-01-01' E
 CREATE FUNCTION GETDATE() RETURNS timestamp LANGUAGE sql STABLE
 AS $$ SELECT localtimestamp $$;
 
+-- T-SQL's OBJECT_ID: the table's id, or NULL; 'tempdb..#name' is this session's own temporary table.
+CREATE FUNCTION OBJECT_ID(nome text) RETURNS integer LANGUAGE sql STABLE
+AS $$ SELECT to_regclass(regexp_replace(nome, '^tempdb\.\.#', 'pg_temp.', 'i'))::oid::integer $$;
+
 -- Every session's temporary tables, named as SQL Server names them in tempdb.
 CREATE VIEW tempdb_sysobjects AS
 SELECT rpad('#' || c.relname, 116, '_') || lpad(to_hex(c.oid::bigint), 12, '0') AS NAME, c.oid AS ID

@@ -74,6 +74,22 @@ namespace Beltaro.BlocoX.Tests
         }
 
         [Fact]
+        public void LockSession_DuasVezesNaMesmaSessao_RegistraOTerminalEApagaAoLiberar()
+        {
+            using (SqlConnection c = Banco.Abrir())
+            {
+                SpGetAppLock bloqueio = new SpGetAppLock(new DadosAcesso { strCodFilial = Banco.Filial, strTerminal = Banco.Terminal, strCnx = c });
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.Equal(0, bloqueio.LockSession(1));
+                    Assert.Equal(1, bloqueio.proximoTerminal());
+                    bloqueio.LockSession(0);
+                    Assert.Equal(0, bloqueio.proximoTerminal());
+                }
+            }
+        }
+
+        [Fact]
         public void RegeraXML_ReconstroiNaPropriaLinhaOsArquivosComSituacao1()
         {
             Banco.Limpar();
