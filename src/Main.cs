@@ -394,6 +394,7 @@ namespace Beltaro.BlocoX
                         var sql = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + _dadosAcesso.intIdBlocox + ",'" + _dadosAcesso.strCodFilial + "', 0, GETDATE(),'" + msg.Replace("'", "") + "', GETDATE())";
                         GetTable go2 = new GetTable(_dadosAcesso);
                         go2.LoadInsert(sql);
+                        continue;
                     }
 
                     int intSituacao = _dadosAcesso.intSituacao;
@@ -491,6 +492,7 @@ namespace Beltaro.BlocoX
                             var sql = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + _dadosAcesso.intIdBlocox + ",'" + _dadosAcesso.strCodFilial + "', 0, GETDATE(),'" + msg.Replace("'", "") + "', GETDATE())";
                             GetTable go2 = new GetTable(_dadosAcesso);
                             go2.LoadInsert(sql);
+                            continue;
                         }
 
                         int intSituacao = _dadosAcesso.intSituacao;
