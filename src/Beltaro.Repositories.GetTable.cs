@@ -63,7 +63,7 @@ namespace Beltaro.BlocoX
         /// Comando de Update no Banco de Dados.
         /// </summary>
         /// <param name="strInstucaoSql">String com o Comando.</param>
-        /// <returns>Retorna um Valoer Nullo, pois é executado apena o commandText</returns>
+        /// <returns>Uma Lista vazia quando o comando é executado; Nulo quando falha.</returns>
         public List<object> LoadUpdate(string strInstucaoSql)
         {
             try
@@ -72,10 +72,10 @@ namespace Beltaro.BlocoX
                 using (SqlCommand cmd = new SqlCommand(strInstucaoSql, DadosAcesso.strCnx))
                 {
                     cmd.CommandType = CommandType.Text;
-                    // ExecuteScalar runs the statement and discards the first cell, and the method
-                    // returns null on success and on failure alike.
+                    // ExecuteScalar runs the statement and discards the first cell; an empty list, unlike
+                    // null, tells the caller that the command ran.
                     cmd.ExecuteScalar();
-                    return null;
+                    return new List<object>();
                 }
             }
             catch (Exception)
@@ -93,7 +93,7 @@ namespace Beltaro.BlocoX
         /// Comando de Insert no Banco de Dados.
         /// </summary>
         /// <param name="strInstucaoSql">String com o Comando.</param>
-        /// <returns>Retorna um Valoer Nullo, pois é executado apena o commandText</returns>
+        /// <returns>Uma Lista vazia quando o comando é executado; Nulo quando falha.</returns>
         public List<object> LoadInsert(string strInstucaoSql)
         {
             try
@@ -103,10 +103,11 @@ namespace Beltaro.BlocoX
                 using (SqlCommand cmd = new SqlCommand(builder.ToString(), DadosAcesso.strCnx))
                 {
                     cmd.CommandType = CommandType.Text;
-                    // Failures are swallowed after logging, so callers cannot tell a failed insert
-                    // from a successful one.
+                    // Failures are logged and return null, so callers can tell a failed insert from
+                    // a successful one.
                     cmd.ExecuteNonQuery();
                 }
+                return new List<object>();
             }
             catch (Exception)
             {

@@ -108,14 +108,18 @@ namespace Beltaro.BlocoX.Tests
         }
 
         [Fact]
-        public void GetTable_ComandoQueFalha_FicaNoLog()
+        public void GetTable_ComandoQueFalha_FicaNoLogEDevolveNulo()
         {
             Banco.Limpar();
             DadosAcesso dados = new DadosAcesso { strCodFilial = Banco.Filial, strCnx = Banco.Abrir() };
+            GetTable go = new GetTable(dados);
 
-            new GetTable(dados).LoadInsert("INSERT INTO TABELA_INEXISTENTE VALUES (1)");
+            Assert.Null(go.LoadInsert("INSERT INTO TABELA_INEXISTENTE VALUES (1)"));
 
             Assert.Equal("Falha ao gravar a informação 'INSERT INTO TABELA_INEXISTENTE VALUES (1)' no banco de dados.", Banco.Valor<string>("SELECT DESCRICAO FROM BLOCOX_LOG_ENVIO_RETORNO"));
+            Assert.Null(go.LoadUpdate("UPDATE TABELA_INEXISTENTE SET COD = 1"));
+            Assert.NotNull(go.LoadInsert("INSERT INTO BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX) VALUES (0)"));
+            Assert.NotNull(go.LoadUpdate("UPDATE BLOCOX_LOG_ENVIO_RETORNO SET COD_OCORRENCIA = 0"));
             dados.strCnx.Dispose();
         }
     }
