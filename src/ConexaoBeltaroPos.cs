@@ -53,32 +53,27 @@ namespace Beltaro.BlocoX
         /// <returns>String de Conexão</returns>
         public string ConnectionString(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCalalog)
         {
-            // Values are joined as they are, with no escaping, so a semicolon inside a value
-            // starts a new connection string keyword.
-            string connectString = "";
+            // SqlConnectionStringBuilder quotes each value, so a semicolon or an equals sign inside
+            // a value stays part of that value.
+            SqlConnectionStringBuilder connectString = new SqlConnectionStringBuilder();
+            connectString.PacketSize = 4096;
 
             // With Windows authentication, the user and password are ignored and the process
             // account is used.
             if (bWindowsAutentication)
             {
-                connectString = "packet size=4096; " +
-                       "Integrated Security=SSPI ;" +
-                       "data source=" + strSource + ";" +
-                       "persist security info=false; " +
-                       "initial catalog=" + strCalalog + ";";
+                connectString.IntegratedSecurity = true;
             }
             else
             {
-                // Null arguments join as empty text, for example "user id=;", so the server sees
-                // an empty login.
-                connectString = "packet size=4096;" +
-                   "user id=" + strUser + ";" +
-                   "password=" + strPassword + ";" +
-                   "data source=" + strSource + ";" +
-                   "persist security info=false; " +
-                   "initial catalog=" + strCalalog + ";";
+                // Null arguments become empty text, so the server sees an empty login.
+                connectString.UserID = strUser ?? "";
+                connectString.Password = strPassword ?? "";
             }
-            return connectString;
+            connectString.DataSource = strSource ?? "";
+            connectString.PersistSecurityInfo = false;
+            connectString.InitialCatalog = strCalalog ?? "";
+            return connectString.ConnectionString;
         }
     }
 }
