@@ -390,7 +390,7 @@ namespace Beltaro.BlocoX
                     }
                     catch (Exception e)
                     {
-                        string msg = "Falha ao pesquisar a informação a informação '" + e.InnerException + "' no banco de dados.";
+                        string msg = "Falha ao pesquisar a informação a informação '" + (e.InnerException ?? e) + "' no banco de dados.";
                         var sql = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + _dadosAcesso.intIdBlocox + ",'" + _dadosAcesso.strCodFilial + "', 0, GETDATE(),'" + msg.Replace("'", "") + "', GETDATE())";
                         GetTable go2 = new GetTable(_dadosAcesso);
                         go2.LoadInsert(sql);
@@ -488,7 +488,7 @@ namespace Beltaro.BlocoX
                         }
                         catch (Exception e)
                         {
-                            string msg = "Falha ao pesquisar a informação a informação '" + e.InnerException + "' no banco de dados.";
+                            string msg = "Falha ao pesquisar a informação a informação '" + (e.InnerException ?? e) + "' no banco de dados.";
                             var sql = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + _dadosAcesso.intIdBlocox + ",'" + _dadosAcesso.strCodFilial + "', 0, GETDATE(),'" + msg.Replace("'", "") + "', GETDATE())";
                             GetTable go2 = new GetTable(_dadosAcesso);
                             go2.LoadInsert(sql);
@@ -786,7 +786,7 @@ namespace Beltaro.BlocoX
             }
             catch (Exception ex)
             {
-                mensagemRetorno = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "', 999,  GETDATE() , 'Erro ao enviar arquivo: " + Convert.ToString(ex.InnerException).Replace("'", "") + "', GETDATE())";
+                mensagemRetorno = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "', 999,  GETDATE() , 'Erro ao enviar arquivo: " + Convert.ToString(ex.InnerException ?? ex).Replace("'", "") + "', GETDATE())";
                 go.LoadInsert(mensagemRetorno);
             }
 

@@ -62,8 +62,8 @@ namespace Beltaro.BlocoX.Models
                 // Single quotes are doubled because the values are concatenated into the SQL
                 // literal; a null branch code becomes an empty string.
                 string codFilial = (DadosAcesso.strCodFilial ?? string.Empty).Replace("'", "''");
-                // Logs the inner exception text, which is empty when there is none.
-                string descricao = Convert.ToString(ex.InnerException).Replace("'", "''");
+                // Logs the inner exception text, or the exception's own when there is none.
+                string descricao = Convert.ToString(ex.InnerException ?? ex).Replace("'", "''");
                 string SQL = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA) " +
                                                          " VALUES (" + DadosAcesso.intIdBlocox + ",'" + codFilial + "', 0, GETDATE(),'" + descricao + "', GETDATE())";
                 getTable.LoadInsert(SQL);

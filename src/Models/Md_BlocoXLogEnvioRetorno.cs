@@ -45,10 +45,10 @@ namespace Beltaro.BlocoX.Models
             }
             catch (Exception ex)
             {
-                // The description stores only the inner exception, so the text is empty when there
-                // is none. Single quotes are doubled so values cannot close the SQL literal.
+                // The description stores the inner exception, or the exception itself when there is
+                // none. Single quotes are doubled so values cannot close the SQL literal.
                 string strSql = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" +
-                DadosAcesso.intIdBlocox + ",'" + EscaparSql(DadosAcesso.strCodFilial) + "', 0, GETDATE(),'" + EscaparSql(ex.InnerException) + "', GETDATE())";
+                DadosAcesso.intIdBlocox + ",'" + EscaparSql(DadosAcesso.strCodFilial) + "', 0, GETDATE(),'" + EscaparSql(ex.InnerException ?? ex) + "', GETDATE())";
                 GetTable.LoadInsert(strSql);
                 return null;
             }

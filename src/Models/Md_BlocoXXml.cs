@@ -45,7 +45,7 @@ namespace Beltaro.BlocoX.Models
                 // Single quotes are doubled so the branch code and error text stay inside their
                 // SQL string literals.
                 string query = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA) " +
-                               " VALUES (" + DadosAcesso.intIdBlocox + ",'" + ("" + DadosAcesso.strCodFilial).Replace("'", "''") + "', 0, GETDATE(),'" + ("" + ex.InnerException).Replace("'", "''") + "', GETDATE())";
+                               " VALUES (" + DadosAcesso.intIdBlocox + ",'" + ("" + DadosAcesso.strCodFilial).Replace("'", "''") + "', 0, GETDATE(),'" + ("" + (ex.InnerException ?? ex)).Replace("'", "''") + "', GETDATE())";
                 dadosbancoblocox.LoadInsert(query);
                 return null;
             }

@@ -107,7 +107,7 @@ namespace Beltaro.BlocoX.Models
                 // DATA_HORA and DATA_PARA_TRANSFERENCIA take the server time from GETDATE(). The
                 // string values go through EscapeSql so they stay inside their quotes.
                 string sql = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA) " +
-                " VALUES (" + DadosAcesso.intIdBlocox + ",'" + EscapeSql(DadosAcesso.strCodFilial) + "', 0, GETDATE(),'" + EscapeSql(ex.InnerException) + "', GETDATE())";
+                " VALUES (" + DadosAcesso.intIdBlocox + ",'" + EscapeSql(DadosAcesso.strCodFilial) + "', 0, GETDATE(),'" + EscapeSql(ex.InnerException ?? ex) + "', GETDATE())";
 
                 ds.LoadInsert(sql);
 

@@ -83,13 +83,12 @@ namespace Beltaro.BlocoX.Models
             }
             catch (Exception ex)
             {
-                // Only the inner exception's text is logged, doubled single quotes keep the
-                // literal intact, and a failure with no inner exception gives an empty
-                // description.
+                // The inner exception's text is logged, or the exception's own when there is none,
+                // and doubled single quotes keep the literal intact.
                 var insert = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" +
                                 DadosAcesso.intIdBlocox + ",'" +
                                 DadosAcesso.strCodFilial + "', 0, GETDATE()," +
-                                "'" + Convert.ToString(ex.InnerException).Replace("'", "''") + "', GETDATE())";
+                                "'" + Convert.ToString(ex.InnerException ?? ex).Replace("'", "''") + "', GETDATE())";
                 // The log insert runs inside the catch, so an exception it throws propagates to
                 // the caller.
                 dtCarregaTable.LoadInsert(insert);

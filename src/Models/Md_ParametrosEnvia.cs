@@ -46,9 +46,8 @@ namespace Beltaro.BlocoX.Models
             }
             catch (Exception ex)
             {
-                // Only the inner exception is logged, so an error without one logs an empty
-                // description.
-                string sqlLog = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + DadosAcesso.intIdBlocox + ",'" + (DadosAcesso.strCodFilial ?? "").Replace("'", "''") + "', 0, GETDATE(),'" + Convert.ToString(ex.InnerException).Replace("'", "''") + "', GETDATE())";
+                // The inner exception is logged, or the exception itself when there is none.
+                string sqlLog = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + DadosAcesso.intIdBlocox + ",'" + (DadosAcesso.strCodFilial ?? "").Replace("'", "''") + "', 0, GETDATE(),'" + Convert.ToString(ex.InnerException ?? ex).Replace("'", "''") + "', GETDATE())";
                 getTable.LoadInsert(sqlLog);
                 return null;
             }
