@@ -36,6 +36,7 @@ namespace Beltaro.BlocoX
         /// </summary>
         public void StartBlocox(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCatalog, string strCodFilial, string strTerminal, string stIdEquipamento, string strVersaoApp, string strNumeroCredenciamento, DateTime dtINicioRz, int TipoArquivo = 0)
         {
+            _dadosAcesso?.strCnx?.Dispose();
             _dadosAcesso = new DadosAcesso
             {
                 strUser = strUser.Trim(),
@@ -83,6 +84,7 @@ namespace Beltaro.BlocoX
 
         public void SetConnection(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCatalog, string strCodFilial, string strTerminal, string stIdEquipamento, string strVersaoApp, string strNumeroCredenciamento, DateTime dtINicioRz, int TipoArquivo = 0)
         {
+            _dadosAcesso?.strCnx?.Dispose();
             _dadosAcesso = new DadosAcesso
             {
                 strUser = strUser.Trim(),
@@ -105,6 +107,7 @@ namespace Beltaro.BlocoX
             StrConnectionString = connectionBeltaroPos.ConnectionString;
             _dadosAcesso.strCnx.Open();
             aTimer.Interval = 10800 * 1000; //10800 segundos, o timer executa a cada 3 horas
+            aTimer.Elapsed -= OnTimedEvent;
             aTimer.Elapsed += OnTimedEvent;
             aTimer.AutoReset = true;
             aTimer.Enabled = true;
@@ -887,33 +890,40 @@ namespace Beltaro.BlocoX
         }
 
         private static List<string> msgList = new List<string>();
+        private static readonly object msgLock = new object();
         public void ListMessage(string msg)
         {
-            int count = msgList.Count();
+            lock (msgLock)
+            {
+                int count = msgList.Count();
 
-            if (count == 0)
-            {
-                List<string> msgP = new List<string>();
-                msgP.Add(msg);
-                msgList = msgP;
-            }
-            else
-            {
-                msgList.Add(msg);
+                if (count == 0)
+                {
+                    List<string> msgP = new List<string>();
+                    msgP.Add(msg);
+                    msgList = msgP;
+                }
+                else
+                {
+                    msgList.Add(msg);
+                }
             }
         }
 
         public string MessagePdv()
         {
-            string retorno = "";
-            int count = msgList.Count();
-            if (count > 0)
+            lock (msgLock)
             {
-                retorno = msgList[0];
-                msgList.Remove(retorno);
-            }
+                string retorno = "";
+                int count = msgList.Count();
+                if (count > 0)
+                {
+                    retorno = msgList[0];
+                    msgList.Remove(retorno);
+                }
 
-            return retorno;
+                return retorno;
+            }
         }
 
         public void DeletaLog()
