@@ -1,5 +1,5 @@
 -- Stand-in for the POS's SQL Server database, in PostgreSQL's dialect: what this library reads, writes and calls
--- (schema dbo), with the T-SQL functions its SQL uses and the view that the stubs program shows as Tempdb..SysObjects.
+-- (schema dbo), with the T-SQL functions its SQL uses.
 CREATE SCHEMA dbo;
 SET search_path = dbo, public;
 
@@ -131,12 +131,6 @@ AS $$ SELECT localtimestamp $$;
 -- T-SQL's OBJECT_ID: the table's id, or NULL; 'tempdb..#name' is this session's own temporary table.
 CREATE FUNCTION OBJECT_ID(nome text) RETURNS integer LANGUAGE sql STABLE
 AS $$ SELECT to_regclass(regexp_replace(nome, '^tempdb\.\.#', 'pg_temp.', 'i'))::oid::integer $$;
-
--- Every session's temporary tables, named as SQL Server names them in tempdb.
-CREATE VIEW tempdb_sysobjects AS
-SELECT rpad('#' || c.relname, 116, '_') || lpad(to_hex(c.oid::bigint), 12, '0') AS NAME, c.oid AS ID
-FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
-WHERE n.nspname LIKE 'pg\_temp\_%' AND c.relkind = 'r';
 
 -- Writes a generated file: a new control row (SITUACAO 2) and its XML row, or, for one already there while its
 -- SITUACAO is 1 (to be rebuilt), its new XML and SITUACAO back to 2; a row at any other SITUACAO is left as it is.
