@@ -194,16 +194,16 @@ namespace Beltaro.BlocoX
                 {
                     Md_LojaControleFiscal lojaControleFiscal = new Md_LojaControleFiscal(_dadosAcesso);
 
-                    int simCro = 0;
-                    int simCrz = 0;
-                    string simDt = "";
+                    int intCrz = 0;
+                    int intCro = 0;
+                    string strDataFiscal = "";
                     for (int i = 0; i < retorno.Count(); i++)
                     {
-                        simCro = retorno[i].QTDE_REDUCOES_Z;
-                        simCrz = retorno[i].CONTADOR_REINICIO_OPERACAO;
-                        simDt = retorno[i].DATA_FISCAL.ToString("yyyy-MM-dd");
+                        intCrz = retorno[i].QTDE_REDUCOES_Z;
+                        intCro = retorno[i].CONTADOR_REINICIO_OPERACAO;
+                        strDataFiscal = retorno[i].DATA_FISCAL.ToString("yyyy-MM-dd");
 
-                        strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_REDUCAOZ " + simCrz + ", " + simCro + ", '" + simDt + "', '" + _dadosAcesso.stIdEquipamento + "', '" + _dadosAcesso.strCodFilial + "', '" + _dadosAcesso.strTerminal + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
+                        strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_REDUCAOZ " + intCro + ", " + intCrz + ", '" + strDataFiscal + "', '" + _dadosAcesso.stIdEquipamento + "', '" + _dadosAcesso.strCodFilial + "', '" + _dadosAcesso.strTerminal + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
                         go.LoadInsert(strUpdate);
                     }
                 }
