@@ -50,10 +50,10 @@ namespace Beltaro.BlocoX
         private string m_strTipoArquivo ="";
 
         /// <summary>
-        /// Despite the str prefix, strCro and strCrz hold integers and start at 0.
+        /// intCro and intCrz hold the row's CRO and CRZ and start at 0.
         /// </summary>
-        private int m_strCro = 0;
-        private int m_strCrz = 0;
+        private int m_intCro = 0;
+        private int m_intCrz = 0;
         private DateTime m_dtdataMes;
 
         private int m_intCodRetornoSefaz = 0;
@@ -285,27 +285,27 @@ namespace Beltaro.BlocoX
         /// <summary>
         /// The property type is int, so callers must convert text counters before assigning them.
         /// </summary>
-        public int strCro
+        public int intCro
         {
             get
             {
-                return m_strCro;
+                return m_intCro;
             }
             set
             {
-                m_strCro = value;
+                m_intCro = value;
             }
         }
 
-        public int strCrz
+        public int intCrz
         {
             get
             {
-                return m_strCrz;
+                return m_intCrz;
             }
             set
             {
-                m_strCrz = value;
+                m_intCrz = value;
             }
         }
 

@@ -301,8 +301,8 @@ namespace Beltaro.BlocoX
                     _dadosAcesso.strCodigoFilial = retorno[i].CODIGO_FILIAL;
                     _dadosAcesso.strTipoArquivo = retorno[i].TIPO_ARQUIVO;
                     _dadosAcesso.strIdEquipamento = retorno[i].ID_EQUIPAMENTO;
-                    _dadosAcesso.strCro = retorno[i].CRO;
-                    _dadosAcesso.strCrz = retorno[i].CRZ;
+                    _dadosAcesso.intCro = retorno[i].CRO;
+                    _dadosAcesso.intCrz = retorno[i].CRZ;
                     _dadosAcesso.dtdataMes = retorno[i].DATA_MES;
                     _dadosAcesso.intSituacao = retorno[i].SITUACAO;
                     _dadosAcesso.intCodRetornoSefaz = retorno[i].COD_RET_SEFAZ;
@@ -311,7 +311,7 @@ namespace Beltaro.BlocoX
 
                     if (_dadosAcesso.strTipoArquivo == "RZ")
                     {
-                        strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_REDUCAOZ " + _dadosAcesso.strCro + ", " + _dadosAcesso.strCrz + ", '" + _dadosAcesso.dtdataMes.ToString("yyyy-MM-dd") + "', '" + _dadosAcesso.stIdEquipamento + "', '" + _dadosAcesso.strCodigoFilial + "', '" + _dadosAcesso.strTerminal + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
+                        strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_REDUCAOZ " + _dadosAcesso.intCro + ", " + _dadosAcesso.intCrz + ", '" + _dadosAcesso.dtdataMes.ToString("yyyy-MM-dd") + "', '" + _dadosAcesso.stIdEquipamento + "', '" + _dadosAcesso.strCodigoFilial + "', '" + _dadosAcesso.strTerminal + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
                         go.LoadInsert(strUpdate);
                     }
                     else
@@ -368,8 +368,8 @@ namespace Beltaro.BlocoX
                         _dadosAcesso.strCodigoFilial = lista[i].CODIGO_FILIAL;
                         _dadosAcesso.strTipoArquivo = lista[i].TIPO_ARQUIVO;
                         _dadosAcesso.strIdEquipamento = lista[i].ID_EQUIPAMENTO;
-                        _dadosAcesso.strCro = lista[i].CRO;
-                        _dadosAcesso.strCrz = lista[i].CRZ;
+                        _dadosAcesso.intCro = lista[i].CRO;
+                        _dadosAcesso.intCrz = lista[i].CRZ;
                         _dadosAcesso.dtdataMes = lista[i].DATA_MES;
                         _dadosAcesso.intSituacao = Convert.ToInt32(lista[i].SITUACAO);
                         _dadosAcesso.intCodRetornoSefaz = Convert.ToInt32(lista[i].COD_RET_SEFAZ);
@@ -466,8 +466,8 @@ namespace Beltaro.BlocoX
                             _dadosAcesso.strCodigoFilial = lista[i].CODIGO_FILIAL;
                             _dadosAcesso.strTipoArquivo = lista[i].TIPO_ARQUIVO;
                             _dadosAcesso.strIdEquipamento = lista[i].ID_EQUIPAMENTO;
-                            _dadosAcesso.strCro = lista[i].CRO;
-                            _dadosAcesso.strCrz = lista[i].CRZ;
+                            _dadosAcesso.intCro = lista[i].CRO;
+                            _dadosAcesso.intCrz = lista[i].CRZ;
                             _dadosAcesso.dtdataMes = lista[i].DATA_MES;
                             _dadosAcesso.intSituacao = Convert.ToInt32(lista[i].SITUACAO);
                             _dadosAcesso.intCodRetornoSefaz = Convert.ToInt32(lista[i].COD_RET_SEFAZ);
@@ -594,7 +594,7 @@ namespace Beltaro.BlocoX
                     string mes = m1.DataReferencia.Month.ToString().PadLeft(2, '0');
 
                     // Pega o contador de redução Z
-                    string intRetorno = _dadosAcesso.strCrz.ToString();
+                    string intRetorno = _dadosAcesso.intCrz.ToString();
                     intRetorno = intRetorno.PadLeft(4, '0');
 
                     string arquivoRetorno = Path.Combine(caminhoArquivo, "RZ" + cnpj + _dadosAcesso.stIdEquipamento + ano + mes + intRetorno + ".xml");
