@@ -406,9 +406,9 @@ namespace Beltaro.BlocoX
         }
 
         /// <summary>
-        /// Despite its name, strCnx holds the SqlConnection object itself, not a connection string.
+        /// The session's SqlConnection, used by GetTable and SpGetAppLock.
         /// </summary>
-        public SqlConnection strCnx
+        public SqlConnection cnx
         {
             get
             {

@@ -42,7 +42,7 @@ namespace Beltaro.BlocoX
                 // This calls the non-generic Dapper Query, which returns dynamic rows, so the
                 // trimming extension is not applied here. Dapper opens a closed connection for the
                 // call and closes it afterwards.
-                lstResultSelect = DadosAcesso.strCnx.Query(strInstrucaoSql).ToList();
+                lstResultSelect = DadosAcesso.cnx.Query(strInstrucaoSql).ToList();
                 return lstResultSelect;
             }
             catch (Exception)
@@ -68,8 +68,8 @@ namespace Beltaro.BlocoX
         {
             try
             {
-                // SqlCommand needs an open connection, and nothing in this method opens strCnx.
-                using (SqlCommand cmd = new SqlCommand(strInstucaoSql, DadosAcesso.strCnx))
+                // SqlCommand needs an open connection, and nothing in this method opens cnx.
+                using (SqlCommand cmd = new SqlCommand(strInstucaoSql, DadosAcesso.cnx))
                 {
                     cmd.CommandType = CommandType.Text;
                     // ExecuteScalar runs the statement and discards the first cell; an empty list, unlike
@@ -100,7 +100,7 @@ namespace Beltaro.BlocoX
             {
                 var builder = new StringBuilder(strInstucaoSql);
 
-                using (SqlCommand cmd = new SqlCommand(builder.ToString(), DadosAcesso.strCnx))
+                using (SqlCommand cmd = new SqlCommand(builder.ToString(), DadosAcesso.cnx))
                 {
                     cmd.CommandType = CommandType.Text;
                     // Failures are logged and return null, so callers can tell a failed insert from
@@ -132,7 +132,7 @@ namespace Beltaro.BlocoX
             {
                 // The log uses the same connection as the command that failed, so a broken
                 // connection also loses the log row.
-                using (SqlCommand cmd = new SqlCommand(sqlInsert, DadosAcesso.strCnx))
+                using (SqlCommand cmd = new SqlCommand(sqlInsert, DadosAcesso.cnx))
                 {
                     cmd.CommandType = CommandType.Text;
                     cmd.Parameters.AddWithValue("@idBlocox", DadosAcesso.intIdBlocox);

@@ -36,7 +36,7 @@ namespace Beltaro.BlocoX
         /// </summary>
         public void StartBlocox(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCatalog, string strCodFilial, string strTerminal, string stIdEquipamento, string strVersaoApp, string strNumeroCredenciamento, DateTime dtINicioRz, int TipoArquivo = 0)
         {
-            _dadosAcesso?.strCnx?.Dispose();
+            _dadosAcesso?.cnx?.Dispose();
             _dadosAcesso = new DadosAcesso
             {
                 strUser = strUser.Trim(),
@@ -55,9 +55,9 @@ namespace Beltaro.BlocoX
             };
             ConexaoBeltaroPos beltaroPos = new ConexaoBeltaroPos(_dadosAcesso);
             SqlConnection connectionBeltaroPos = beltaroPos.Connection();
-            _dadosAcesso.strCnx = connectionBeltaroPos;
+            _dadosAcesso.cnx = connectionBeltaroPos;
             StrConnectionString = connectionBeltaroPos.ConnectionString;
-            _dadosAcesso.strCnx.Open();
+            _dadosAcesso.cnx.Open();
 
             List<dynamic> retorno = new List<dynamic>();
             string strSelect = "";
@@ -84,7 +84,7 @@ namespace Beltaro.BlocoX
 
         public void SetConnection(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCatalog, string strCodFilial, string strTerminal, string stIdEquipamento, string strVersaoApp, string strNumeroCredenciamento, DateTime dtINicioRz, int TipoArquivo = 0)
         {
-            _dadosAcesso?.strCnx?.Dispose();
+            _dadosAcesso?.cnx?.Dispose();
             _dadosAcesso = new DadosAcesso
             {
                 strUser = strUser.Trim(),
@@ -103,9 +103,9 @@ namespace Beltaro.BlocoX
             };
             ConexaoBeltaroPos beltaroPos = new ConexaoBeltaroPos(_dadosAcesso);
             SqlConnection connectionBeltaroPos = beltaroPos.Connection();
-            _dadosAcesso.strCnx = connectionBeltaroPos;
+            _dadosAcesso.cnx = connectionBeltaroPos;
             StrConnectionString = connectionBeltaroPos.ConnectionString;
-            _dadosAcesso.strCnx.Open();
+            _dadosAcesso.cnx.Open();
             aTimer.Interval = 10800 * 1000; //10800 segundos, o timer executa a cada 3 horas
             aTimer.Elapsed -= OnTimedEvent;
             aTimer.Elapsed += OnTimedEvent;

@@ -72,7 +72,7 @@ namespace Beltaro.BlocoX
                 {
                     string sqlComando = sql;
 
-                    var lista = DadosAcesso.strCnx.Query(sqlComando).ToList();
+                    var lista = DadosAcesso.cnx.Query(sqlComando).ToList();
                     var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
                     valorRetorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);
 
@@ -113,7 +113,7 @@ namespace Beltaro.BlocoX
 
                     // Must run on the same connection that took the lock, because a session lock
                     // can only be released by its owning session.
-                    using (SqlCommand SQLCmd = new SqlCommand(cmdSQL.ToString(), DadosAcesso.strCnx))
+                    using (SqlCommand SQLCmd = new SqlCommand(cmdSQL.ToString(), DadosAcesso.cnx))
                     {
                         SQLCmd.CommandType = CommandType.Text;
                         SQLCmd.ExecuteNonQuery();
@@ -160,20 +160,20 @@ namespace Beltaro.BlocoX
             {
                 string sqlComando = sql;
 
-                var lista = DadosAcesso.strCnx.Query(sqlComando).ToList();
+                var lista = DadosAcesso.cnx.Query(sqlComando).ToList();
                 var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
 
                 int retorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);
 
                 if (retorno == 0)
                 {
-                    // A # table lives only for this connection, so strCnx must stay open between
+                    // A # table lives only for this connection, so cnx must stay open between
                     // creating, reading and deleting it.
                     sql = "CREATE TABLE #temp_blocox(COD INT IDENTITY,COD_FILIAL CHAR(6), TERMINAL CHAR(3), ENVIANDO CHAR(1)) ";
 
                     StringBuilder cmdSQL = new StringBuilder(sql);
 
-                    using (SqlCommand SQLCmd = new SqlCommand(cmdSQL.ToString(), DadosAcesso.strCnx))
+                    using (SqlCommand SQLCmd = new SqlCommand(cmdSQL.ToString(), DadosAcesso.cnx))
                     {
                         SQLCmd.CommandType = CommandType.Text;
                         SQLCmd.ExecuteNonQuery();
@@ -186,7 +186,7 @@ namespace Beltaro.BlocoX
 
                 StringBuilder cmdSQLInsert = new StringBuilder(sql);
 
-                using (SqlCommand SQLinsert = new SqlCommand(cmdSQLInsert.ToString(), DadosAcesso.strCnx))
+                using (SqlCommand SQLinsert = new SqlCommand(cmdSQLInsert.ToString(), DadosAcesso.cnx))
                 {
                     SQLinsert.CommandType = CommandType.Text;
                     SQLinsert.Parameters.AddWithValue("@codFilial", DadosAcesso.strCodFilial ?? "");
@@ -230,7 +230,7 @@ namespace Beltaro.BlocoX
             {
                 string sqlComando = sql;
 
-                var lista = DadosAcesso.strCnx.Query(sqlComando).ToList();
+                var lista = DadosAcesso.cnx.Query(sqlComando).ToList();
                 var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
 
                 int retorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);
@@ -239,7 +239,7 @@ namespace Beltaro.BlocoX
                 {
                     sql = " DELETE FROM #temp_blocox WHERE COD_FILIAL = @codFilial AND TERMINAL = @terminal";
 
-                    using (SqlCommand SQLdelete = new SqlCommand(sql, DadosAcesso.strCnx))
+                    using (SqlCommand SQLdelete = new SqlCommand(sql, DadosAcesso.cnx))
                     {
                         SQLdelete.CommandType = CommandType.Text;
                         SQLdelete.Parameters.AddWithValue("@codFilial", DadosAcesso.strCodFilial ?? "");
@@ -282,7 +282,7 @@ namespace Beltaro.BlocoX
             {
                 string sqlComando = sql;
 
-                var lista = DadosAcesso.strCnx.Query(sqlComando, new { codFilial = DadosAcesso.strCodFilial ?? "" }).ToList();
+                var lista = DadosAcesso.cnx.Query(sqlComando, new { codFilial = DadosAcesso.strCodFilial ?? "" }).ToList();
                 var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
 
                 int retorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);

@@ -78,7 +78,7 @@ namespace Beltaro.BlocoX.Tests
         {
             using (SqlConnection c = Banco.Abrir())
             {
-                SpGetAppLock bloqueio = new SpGetAppLock(new DadosAcesso { strCodFilial = Banco.Filial, strTerminal = Banco.Terminal, strCnx = c });
+                SpGetAppLock bloqueio = new SpGetAppLock(new DadosAcesso { strCodFilial = Banco.Filial, strTerminal = Banco.Terminal, cnx = c });
                 for (int i = 0; i < 2; i++)
                 {
                     Assert.Equal(0, bloqueio.LockSession(1));
@@ -111,7 +111,7 @@ namespace Beltaro.BlocoX.Tests
         public void GetTable_ComandoQueFalha_FicaNoLogEDevolveNulo()
         {
             Banco.Limpar();
-            DadosAcesso dados = new DadosAcesso { strCodFilial = Banco.Filial, strCnx = Banco.Abrir() };
+            DadosAcesso dados = new DadosAcesso { strCodFilial = Banco.Filial, cnx = Banco.Abrir() };
             GetTable go = new GetTable(dados);
 
             Assert.Null(go.LoadInsert("INSERT INTO TABELA_INEXISTENTE VALUES (1)"));
@@ -120,7 +120,7 @@ namespace Beltaro.BlocoX.Tests
             Assert.Null(go.LoadUpdate("UPDATE TABELA_INEXISTENTE SET COD = 1"));
             Assert.NotNull(go.LoadInsert("INSERT INTO BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX) VALUES (0)"));
             Assert.NotNull(go.LoadUpdate("UPDATE BLOCOX_LOG_ENVIO_RETORNO SET COD_OCORRENCIA = 0"));
-            dados.strCnx.Dispose();
+            dados.cnx.Dispose();
         }
     }
 }
