@@ -575,29 +575,29 @@ namespace Beltaro.BlocoX
             {
                 if (tipoArquivo == "RZ")
                 {
-                    ReducaoZ m1 = new ReducaoZ(xml, DateTime.Parse(dtDataInicio), true);
+                    ReducaoZ reducaoZ = new ReducaoZ(xml, DateTime.Parse(dtDataInicio), true);
                     ParametrosConfigBlocoX paramReducaoZ = new ParametrosConfigBlocoX();
-                    paramReducaoZ.BlocoX = (IBlocoX)m1;
+                    paramReducaoZ.BlocoX = (IBlocoX)reducaoZ;
                     paramReducaoZ.CodigoFilial = codFilial;
                     paramReducaoZ.ConnectionString = connectionString;
                     ServicoBlocoX servicoReducaoZ = new ServicoBlocoX(paramReducaoZ);
                     servicoReducaoZ.TransmitirArquivo();
-                    string retorno = m1.XmlEnvio;
+                    string retorno = reducaoZ.XmlEnvio;
 
                     // pega o Cnpj no arquivo xml
                     int posIni = retorno.IndexOf("Cnpj", retorno.IndexOf(">") + 1) + 4;
                     string cnpj = retorno.Substring(posIni + 1, retorno.IndexOf(">", posIni + 1) - posIni - 7);
 
                     // pega o ano em que a Redução Z foi gerada
-                    string ano = m1.DataReferencia.Year.ToString();
+                    string ano = reducaoZ.DataReferencia.Year.ToString();
                     // Pega o mes em que a Redução Z foi gerada
-                    string mes = m1.DataReferencia.Month.ToString().PadLeft(2, '0');
+                    string mes = reducaoZ.DataReferencia.Month.ToString().PadLeft(2, '0');
 
                     // Pega o contador de redução Z
-                    string intRetorno = _dadosAcesso.intCrz.ToString();
-                    intRetorno = intRetorno.PadLeft(4, '0');
+                    string strCrz = _dadosAcesso.intCrz.ToString();
+                    strCrz = strCrz.PadLeft(4, '0');
 
-                    string arquivoRetorno = Path.Combine(caminhoArquivo, "RZ" + cnpj + _dadosAcesso.stIdEquipamento + ano + mes + intRetorno + ".xml");
+                    string arquivoRetorno = Path.Combine(caminhoArquivo, "RZ" + cnpj + _dadosAcesso.stIdEquipamento + ano + mes + strCrz + ".xml");
                     using (FileStream fs = File.Create(arquivoRetorno))
                     {
                         byte[] info = new UTF8Encoding(true).GetBytes(retorno);
@@ -605,23 +605,23 @@ namespace Beltaro.BlocoX
                         fs.Write(info, 0, info.Length);
                     }
 
-                    string m2 = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "'," + retornoFuncao + ", GETDATE() , 'Realizada a conexão com a DLL de envio das informações para a SEFAZ', GETDATE())";
+                    string mensagemConexao = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "'," + retornoFuncao + ", GETDATE() , 'Realizada a conexão com a DLL de envio das informações para a SEFAZ', GETDATE())";
 
-                    go.LoadInsert(m2);
-                    if (m1.Recibo == "" || string.IsNullOrEmpty(m1.Recibo))
+                    go.LoadInsert(mensagemConexao);
+                    if (reducaoZ.Recibo == "" || string.IsNullOrEmpty(reducaoZ.Recibo))
                     {
-                        m1.Recibo = "";
+                        reducaoZ.Recibo = "";
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 3, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 3;
                         recibo = "";
                     }
-                    if ((!string.IsNullOrEmpty(m1.Recibo)) && (!m1.Recibo.Contains("Não gerado")))
+                    if ((!string.IsNullOrEmpty(reducaoZ.Recibo)) && (!reducaoZ.Recibo.Contains("Não gerado")))
                     {
-                        recibo = m1.Recibo.ToString();
+                        recibo = reducaoZ.Recibo.ToString();
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 3, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 3;
                     }
-                    if (m1.Recibo.Contains("Não gerado"))
+                    if (reducaoZ.Recibo.Contains("Não gerado"))
                     {
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 999, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 999;
@@ -633,21 +633,21 @@ namespace Beltaro.BlocoX
                         go.LoadUpdate(strUpdate);
                     }
 
-                    msgretorno = m1.Mensagem.ToString();
+                    msgretorno = reducaoZ.Mensagem.ToString();
                     msgretorno = msgretorno.Replace("'", "");
-                    string resultado = m1.Status.ToString();
+                    string resultado = reducaoZ.Status.ToString();
 
-                    if (m1.Mensagem.ToString().Contains("Já existe Redução Z com estas informações com situação aguardando ou sucesso"))
+                    if (reducaoZ.Mensagem.ToString().Contains("Já existe Redução Z com estas informações com situação aguardando ou sucesso"))
                     {
                         retornoFuncao = 999;
                     }
                     else
                     {
-                        retornoFuncao = (int)m1.Status;
+                        retornoFuncao = (int)reducaoZ.Status;
                         
                         if (retornoFuncao ==0)
                         {
-                            if (m1.Mensagem.ToString().Contains("sucesso") || m1.Mensagem.ToString().Contains("Sucesso"))
+                            if (reducaoZ.Mensagem.ToString().Contains("sucesso") || reducaoZ.Mensagem.ToString().Contains("Sucesso"))
                             {
                                 retornoFuncao = 2;
                             }
@@ -655,9 +655,9 @@ namespace Beltaro.BlocoX
 
                         if (retornoFuncao == 0)
                         {
-                            if (m1.Mensagem.ToString().Contains("Erros") || m1.Mensagem.ToString().Contains("Erro"))
+                            if (reducaoZ.Mensagem.ToString().Contains("Erros") || reducaoZ.Mensagem.ToString().Contains("Erro"))
                             {
-                                if (m1.Mensagem.ToString().Contains("maior que a data final"))
+                                if (reducaoZ.Mensagem.ToString().Contains("maior que a data final"))
                                 {
                                     situacao = 2;
                                 }
@@ -683,23 +683,23 @@ namespace Beltaro.BlocoX
                 }
                 else
                 {
-                    Estoque m1 = new Estoque(xml, DateTime.Parse(dtDataInicio), true);
-                    ParametrosConfigBlocoX paramReducaoZ = new ParametrosConfigBlocoX();
-                    paramReducaoZ.BlocoX = (IBlocoX)m1;
-                    paramReducaoZ.CodigoFilial = codFilial;
-                    paramReducaoZ.ConnectionString = connectionString;
-                    ServicoBlocoX servicoReducaoZ = new ServicoBlocoX(paramReducaoZ);
-                    servicoReducaoZ.TransmitirArquivo();
-                    string retorno = m1.XmlEnvio;
+                    Estoque estoque = new Estoque(xml, DateTime.Parse(dtDataInicio), true);
+                    ParametrosConfigBlocoX paramEstoque = new ParametrosConfigBlocoX();
+                    paramEstoque.BlocoX = (IBlocoX)estoque;
+                    paramEstoque.CodigoFilial = codFilial;
+                    paramEstoque.ConnectionString = connectionString;
+                    ServicoBlocoX servicoEstoque = new ServicoBlocoX(paramEstoque);
+                    servicoEstoque.TransmitirArquivo();
+                    string retorno = estoque.XmlEnvio;
 
                     // pega o Cnpj no arquivo xml
                     int posIni = retorno.IndexOf("Cnpj", retorno.IndexOf(">") + 1) + 4;
                     string cnpj = retorno.Substring(posIni + 1, retorno.IndexOf(">", posIni + 1) - posIni - 7);
 
                     // Pega o ano de referência do Estoque
-                    string ano = m1.DataReferencia.Year.ToString();
+                    string ano = estoque.DataReferencia.Year.ToString();
                     // Pega o mes de referência do Estoque
-                    string mes = m1.DataReferencia.Month.ToString().PadLeft(2, '0');
+                    string mes = estoque.DataReferencia.Month.ToString().PadLeft(2, '0');
 
                     string arquivoRetorno = Path.Combine(caminhoArquivo, "ES" + cnpj + ano + mes + ".xml");
                     using (FileStream fs = File.Create(arquivoRetorno))
@@ -709,23 +709,23 @@ namespace Beltaro.BlocoX
                         fs.Write(info, 0, info.Length);
                     }
 
-                    string m2 = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "'," + retornoFuncao + ", GETDATE(), 'Realizada a conexão com a DLL de envio das informações para a SEFAZ', GETDATE())";
-                    go.LoadInsert(m2);
-                    if (m1.Recibo == "" || string.IsNullOrEmpty(m1.Recibo))
+                    string mensagemConexao = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "'," + retornoFuncao + ", GETDATE(), 'Realizada a conexão com a DLL de envio das informações para a SEFAZ', GETDATE())";
+                    go.LoadInsert(mensagemConexao);
+                    if (estoque.Recibo == "" || string.IsNullOrEmpty(estoque.Recibo))
                     {
-                        m1.Recibo = "";
+                        estoque.Recibo = "";
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 3, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 3;
                         recibo = "";
                     }
-                    if ((!string.IsNullOrEmpty(m1.Recibo)) && (!m1.Recibo.Contains("Não gerado")))
+                    if ((!string.IsNullOrEmpty(estoque.Recibo)) && (!estoque.Recibo.Contains("Não gerado")))
                     {
-                        recibo = m1.Recibo.ToString();
+                        recibo = estoque.Recibo.ToString();
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 3, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 3;
                     }
 
-                    if (m1.Recibo.Contains("Não gerado"))
+                    if (estoque.Recibo.Contains("Não gerado"))
                     {
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 999, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 999;
@@ -737,21 +737,21 @@ namespace Beltaro.BlocoX
                         go.LoadUpdate(strUpdate);
                     }
 
-                    msgretorno = m1.Mensagem.ToString();
+                    msgretorno = estoque.Mensagem.ToString();
                     msgretorno = msgretorno.Replace("'", "");
-                    string resultado = m1.Status.ToString();
+                    string resultado = estoque.Status.ToString();
 
-                    if (m1.Mensagem.ToString().Contains("Já existe Estoque com estas informações com situação aguardando ou sucesso"))
+                    if (estoque.Mensagem.ToString().Contains("Já existe Estoque com estas informações com situação aguardando ou sucesso"))
                     {
                         retornoFuncao = 999;
                     }
                     else
                     {
-                        retornoFuncao = (int)m1.Status;
+                        retornoFuncao = (int)estoque.Status;
 
                         if (retornoFuncao ==0)
                         {
-                            if (m1.Mensagem.ToString().Contains("sucesso") || m1.Mensagem.ToString().Contains("Sucesso"))
+                            if (estoque.Mensagem.ToString().Contains("sucesso") || estoque.Mensagem.ToString().Contains("Sucesso"))
                             {
                                 retornoFuncao = 2;
                             }
@@ -759,9 +759,9 @@ namespace Beltaro.BlocoX
 
                         if (retornoFuncao == 0)
                         {
-                            if (m1.Mensagem.ToString().Contains("Erros") || m1.Mensagem.ToString().Contains("Erro"))
+                            if (estoque.Mensagem.ToString().Contains("Erros") || estoque.Mensagem.ToString().Contains("Erro"))
                             {
-                                if (m1.Mensagem.ToString().Contains("maior que a data final"))
+                                if (estoque.Mensagem.ToString().Contains("maior que a data final"))
                                 {
                                     situacao = 2;
                                 }
