@@ -67,7 +67,6 @@ namespace Beltaro.BlocoX
             retorno = go.LoadSelect(strSelect);
             if (retorno.Count() > 0)
             {
-                Md_LojaImpressorasFiscais impressoraFiscal = new Md_LojaImpressorasFiscais(_dadosAcesso);
                 uf = retorno[0].CREDENCIAMENTO_UF;
             }
 
@@ -124,7 +123,6 @@ namespace Beltaro.BlocoX
             retorno = go.LoadSelect(strSelect);
             if (retorno.Count() > 0)
             {
-                Md_LojaImpressorasFiscais impressoraFiscal = new Md_LojaImpressorasFiscais(_dadosAcesso);
                 uf = retorno[0].CREDENCIAMENTO_UF;
             }
 
@@ -192,8 +190,6 @@ namespace Beltaro.BlocoX
 
                 if (retorno.Count() > 0)
                 {
-                    Md_LojaControleFiscal lojaControleFiscal = new Md_LojaControleFiscal(_dadosAcesso);
-
                     int intCrz = 0;
                     int intCro = 0;
                     string strDataFiscal = "";
@@ -245,7 +241,7 @@ namespace Beltaro.BlocoX
                         int meses = (dataInicioEstoque.Year - _dadosAcesso.dtInicioRz.Year) * 12 + dataInicioEstoque.Month - _dadosAcesso.dtInicioRz.Month;
 
                         string strDtHoje = "";
-                        strDtHoje = Convert.ToDateTime(_dadosAcesso.dtInicioRz).AddMonths(+1).ToString("yyyy-MM-dd");
+                        strDtHoje = _dadosAcesso.dtInicioRz.AddMonths(+1).ToString("yyyy-MM-dd");
 
                         for (int i = 0; i < meses; i++)
                         {
@@ -257,7 +253,7 @@ namespace Beltaro.BlocoX
                     }
                     else
                     {
-                        DateTime dataInicioEstoque = Convert.ToDateTime(dataReferenciaInventario);
+                        DateTime dataInicioEstoque = dataReferenciaInventario;
                         DateTime dataUltimoEstoque = Convert.ToDateTime(strDtInicioRz);
                         int meses = (dataInicioEstoque.Year - dataUltimoEstoque.Year) * 12 + dataInicioEstoque.Month - dataUltimoEstoque.Month;
 
@@ -284,7 +280,7 @@ namespace Beltaro.BlocoX
         {
             string strSelect = "";
             string strUpdate = "";
-            string strFilial = _dadosAcesso.strCodFilial.ToString();
+            string strFilial = _dadosAcesso.strCodFilial;
             List<dynamic> retorno = new List<dynamic>();
             GetTable go = new GetTable(_dadosAcesso);
 
@@ -348,8 +344,8 @@ namespace Beltaro.BlocoX
         public void VerificaPendenciaRZ()
         {
             string strSelect = "";
-            string strFilial = _dadosAcesso.strCodFilial.ToString();
-            string strIdEquipamento = _dadosAcesso.stIdEquipamento.ToString();
+            string strFilial = _dadosAcesso.strCodFilial;
+            string strIdEquipamento = _dadosAcesso.stIdEquipamento;
             List<dynamic> retorno = new List<dynamic>();
             GetTable go = new GetTable(_dadosAcesso);
 
@@ -364,15 +360,15 @@ namespace Beltaro.BlocoX
                 {
                     try
                     {
-                        _dadosAcesso.intIdBlocox = Convert.ToInt32(lista[i].ID_BLOCOX);
+                        _dadosAcesso.intIdBlocox = lista[i].ID_BLOCOX;
                         _dadosAcesso.strCodigoFilial = lista[i].CODIGO_FILIAL;
                         _dadosAcesso.strTipoArquivo = lista[i].TIPO_ARQUIVO;
                         _dadosAcesso.strIdEquipamento = lista[i].ID_EQUIPAMENTO;
                         _dadosAcesso.intCro = lista[i].CRO;
                         _dadosAcesso.intCrz = lista[i].CRZ;
                         _dadosAcesso.dtdataMes = lista[i].DATA_MES;
-                        _dadosAcesso.intSituacao = Convert.ToInt32(lista[i].SITUACAO);
-                        _dadosAcesso.intCodRetornoSefaz = Convert.ToInt32(lista[i].COD_RET_SEFAZ);
+                        _dadosAcesso.intSituacao = lista[i].SITUACAO;
+                        _dadosAcesso.intCodRetornoSefaz = lista[i].COD_RET_SEFAZ;
                         _dadosAcesso.strMsgRetSefaz = lista[i].MSG_RET_SEFAZ;
                         _dadosAcesso.strRecibo = lista[i].RECIBO;
                         _dadosAcesso.dtDataParaTransferencia = lista[i].DATA_PARA_TRANSFERENCIA;
@@ -384,10 +380,10 @@ namespace Beltaro.BlocoX
                             List<Md_BlocoXXml> lista2 = retorno.ConvertAll(new Converter<dynamic, Md_BlocoXXml>(blocoxXml.dsBlocoXXML));
                             for (int j = 0; j < lista2.Count(); j++)
                             {
-                                _dadosAcesso.idXmlBlocoX = Convert.ToInt32(lista2[j].ID_BLOCOX);
+                                _dadosAcesso.idXmlBlocoX = lista2[j].ID_BLOCOX;
                                 _dadosAcesso.codigoFilialBlocoX = lista2[j].CODIGO_FILIAL;
                                 _dadosAcesso.xmlArquivoBlocoX = lista2[j].XML_ARQUIVO;
-                                _dadosAcesso.idXmlBlocoX = Convert.ToInt32(lista2[j].ID_XML);
+                                _dadosAcesso.idXmlBlocoX = lista2[j].ID_XML;
                             }
                         }
                     }
@@ -440,8 +436,7 @@ namespace Beltaro.BlocoX
         public void VerificaPendenciaEstoque()
         {
             string strSelect = "";
-            string strFilial = _dadosAcesso.strCodFilial.ToString();
-            string strIdEquipamento = _dadosAcesso.stIdEquipamento.ToString();
+            string strFilial = _dadosAcesso.strCodFilial;
             List<dynamic> retorno = new List<dynamic>();
             GetTable go = new GetTable(_dadosAcesso);
             SpGetAppLock GS = new SpGetAppLock(_dadosAcesso);
@@ -462,15 +457,15 @@ namespace Beltaro.BlocoX
                     {
                         try
                         {
-                            _dadosAcesso.intIdBlocox = Convert.ToInt32(lista[i].ID_BLOCOX);
+                            _dadosAcesso.intIdBlocox = lista[i].ID_BLOCOX;
                             _dadosAcesso.strCodigoFilial = lista[i].CODIGO_FILIAL;
                             _dadosAcesso.strTipoArquivo = lista[i].TIPO_ARQUIVO;
                             _dadosAcesso.strIdEquipamento = lista[i].ID_EQUIPAMENTO;
                             _dadosAcesso.intCro = lista[i].CRO;
                             _dadosAcesso.intCrz = lista[i].CRZ;
                             _dadosAcesso.dtdataMes = lista[i].DATA_MES;
-                            _dadosAcesso.intSituacao = Convert.ToInt32(lista[i].SITUACAO);
-                            _dadosAcesso.intCodRetornoSefaz = Convert.ToInt32(lista[i].COD_RET_SEFAZ);
+                            _dadosAcesso.intSituacao = lista[i].SITUACAO;
+                            _dadosAcesso.intCodRetornoSefaz = lista[i].COD_RET_SEFAZ;
                             _dadosAcesso.strMsgRetSefaz = lista[i].MSG_RET_SEFAZ;
                             _dadosAcesso.strRecibo = lista[i].RECIBO;
                             _dadosAcesso.dtDataParaTransferencia = lista[i].DATA_PARA_TRANSFERENCIA;
@@ -482,10 +477,10 @@ namespace Beltaro.BlocoX
                                 List<Md_BlocoXXml> lista2 = retorno.ConvertAll(new Converter<dynamic, Md_BlocoXXml>(blocoxXml.dsBlocoXXML));
                                 for (int j = 0; j < lista2.Count(); j++)
                                 {
-                                    _dadosAcesso.idXmlBlocoX = Convert.ToInt32(lista2[j].ID_BLOCOX);
+                                    _dadosAcesso.idXmlBlocoX = lista2[j].ID_BLOCOX;
                                     _dadosAcesso.codigoFilialBlocoX = lista2[j].CODIGO_FILIAL;
                                     _dadosAcesso.xmlArquivoBlocoX = lista2[j].XML_ARQUIVO;
-                                    _dadosAcesso.idXmlBlocoX = Convert.ToInt32(lista2[j].ID_XML);
+                                    _dadosAcesso.idXmlBlocoX = lista2[j].ID_XML;
                                 }
                             }
                         }
@@ -577,7 +572,7 @@ namespace Beltaro.BlocoX
                 {
                     ReducaoZ reducaoZ = new ReducaoZ(xml, DateTime.Parse(dtDataInicio), true);
                     ParametrosConfigBlocoX paramReducaoZ = new ParametrosConfigBlocoX();
-                    paramReducaoZ.BlocoX = (IBlocoX)reducaoZ;
+                    paramReducaoZ.BlocoX = reducaoZ;
                     paramReducaoZ.CodigoFilial = codFilial;
                     paramReducaoZ.ConnectionString = connectionString;
                     ServicoBlocoX servicoReducaoZ = new ServicoBlocoX(paramReducaoZ);
@@ -617,7 +612,7 @@ namespace Beltaro.BlocoX
                     }
                     if ((!string.IsNullOrEmpty(reducaoZ.Recibo)) && (!reducaoZ.Recibo.Contains("Não gerado")))
                     {
-                        recibo = reducaoZ.Recibo.ToString();
+                        recibo = reducaoZ.Recibo;
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 3, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 3;
                     }
@@ -633,11 +628,10 @@ namespace Beltaro.BlocoX
                         go.LoadUpdate(strUpdate);
                     }
 
-                    msgretorno = reducaoZ.Mensagem.ToString();
+                    msgretorno = reducaoZ.Mensagem;
                     msgretorno = msgretorno.Replace("'", "");
-                    string resultado = reducaoZ.Status.ToString();
 
-                    if (reducaoZ.Mensagem.ToString().Contains("Já existe Redução Z com estas informações com situação aguardando ou sucesso"))
+                    if (reducaoZ.Mensagem.Contains("Já existe Redução Z com estas informações com situação aguardando ou sucesso"))
                     {
                         retornoFuncao = 999;
                     }
@@ -647,7 +641,7 @@ namespace Beltaro.BlocoX
                         
                         if (retornoFuncao ==0)
                         {
-                            if (reducaoZ.Mensagem.ToString().Contains("sucesso") || reducaoZ.Mensagem.ToString().Contains("Sucesso"))
+                            if (reducaoZ.Mensagem.Contains("sucesso") || reducaoZ.Mensagem.Contains("Sucesso"))
                             {
                                 retornoFuncao = 2;
                             }
@@ -655,9 +649,9 @@ namespace Beltaro.BlocoX
 
                         if (retornoFuncao == 0)
                         {
-                            if (reducaoZ.Mensagem.ToString().Contains("Erros") || reducaoZ.Mensagem.ToString().Contains("Erro"))
+                            if (reducaoZ.Mensagem.Contains("Erros") || reducaoZ.Mensagem.Contains("Erro"))
                             {
-                                if (reducaoZ.Mensagem.ToString().Contains("maior que a data final"))
+                                if (reducaoZ.Mensagem.Contains("maior que a data final"))
                                 {
                                     situacao = 2;
                                 }
@@ -672,7 +666,7 @@ namespace Beltaro.BlocoX
 
                     if (!String.IsNullOrEmpty(recibo))
                     {
-                        mensagemRetorno = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "'," + retornoFuncao + ", GETDATE() , 'O XML foi enviado e obtido o Recibo: " + recibo.ToString() + "', GETDATE())";
+                        mensagemRetorno = "INSERT INTO DBO.BLOCOX_LOG_ENVIO_RETORNO (ID_BLOCOX, CODIGO_FILIAL, COD_OCORRENCIA, DATA_HORA, DESCRICAO, DATA_PARA_TRANSFERENCIA)  VALUES (" + idBlocoX + ",'" + _dadosAcesso.strCodFilial + "'," + retornoFuncao + ", GETDATE() , 'O XML foi enviado e obtido o Recibo: " + recibo + "', GETDATE())";
                     }
                     else
                     {
@@ -685,7 +679,7 @@ namespace Beltaro.BlocoX
                 {
                     Estoque estoque = new Estoque(xml, DateTime.Parse(dtDataInicio), true);
                     ParametrosConfigBlocoX paramEstoque = new ParametrosConfigBlocoX();
-                    paramEstoque.BlocoX = (IBlocoX)estoque;
+                    paramEstoque.BlocoX = estoque;
                     paramEstoque.CodigoFilial = codFilial;
                     paramEstoque.ConnectionString = connectionString;
                     ServicoBlocoX servicoEstoque = new ServicoBlocoX(paramEstoque);
@@ -720,7 +714,7 @@ namespace Beltaro.BlocoX
                     }
                     if ((!string.IsNullOrEmpty(estoque.Recibo)) && (!estoque.Recibo.Contains("Não gerado")))
                     {
-                        recibo = estoque.Recibo.ToString();
+                        recibo = estoque.Recibo;
                         strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 3, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                         situacao = 3;
                     }
@@ -737,11 +731,10 @@ namespace Beltaro.BlocoX
                         go.LoadUpdate(strUpdate);
                     }
 
-                    msgretorno = estoque.Mensagem.ToString();
+                    msgretorno = estoque.Mensagem;
                     msgretorno = msgretorno.Replace("'", "");
-                    string resultado = estoque.Status.ToString();
 
-                    if (estoque.Mensagem.ToString().Contains("Já existe Estoque com estas informações com situação aguardando ou sucesso"))
+                    if (estoque.Mensagem.Contains("Já existe Estoque com estas informações com situação aguardando ou sucesso"))
                     {
                         retornoFuncao = 999;
                     }
@@ -751,7 +744,7 @@ namespace Beltaro.BlocoX
 
                         if (retornoFuncao ==0)
                         {
-                            if (estoque.Mensagem.ToString().Contains("sucesso") || estoque.Mensagem.ToString().Contains("Sucesso"))
+                            if (estoque.Mensagem.Contains("sucesso") || estoque.Mensagem.Contains("Sucesso"))
                             {
                                 retornoFuncao = 2;
                             }
@@ -759,9 +752,9 @@ namespace Beltaro.BlocoX
 
                         if (retornoFuncao == 0)
                         {
-                            if (estoque.Mensagem.ToString().Contains("Erros") || estoque.Mensagem.ToString().Contains("Erro"))
+                            if (estoque.Mensagem.Contains("Erros") || estoque.Mensagem.Contains("Erro"))
                             {
-                                if (estoque.Mensagem.ToString().Contains("maior que a data final"))
+                                if (estoque.Mensagem.Contains("maior que a data final"))
                                 {
                                     situacao = 2;
                                 }
@@ -929,7 +922,6 @@ namespace Beltaro.BlocoX
         public void DeletaLog()
         {
             string strDelete = "";
-            List<object> retorno = new List<object>();
             GetTable go = new GetTable(_dadosAcesso);
 
             strDelete = "DELETE FROM BLOCOX_LOG_ENVIO_RETORNO WHERE DATA_HORA < '" + DateTime.Now.AddYears(-1).ToString("yyyy-MM-dd") + "'";
