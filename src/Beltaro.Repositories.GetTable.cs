@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Text;
 using Dapper;
 using Beltaro.Inventory.Core.Domain;
 
@@ -98,9 +97,7 @@ namespace Beltaro.BlocoX
         {
             try
             {
-                var builder = new StringBuilder(strInstucaoSql);
-
-                using (SqlCommand cmd = new SqlCommand(builder.ToString(), DadosAcesso.cnx))
+                using (SqlCommand cmd = new SqlCommand(strInstucaoSql, DadosAcesso.cnx))
                 {
                     cmd.CommandType = CommandType.Text;
                     // Failures are logged and return null, so callers can tell a failed insert from

@@ -4,7 +4,6 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Text;
 using Beltaro.BlocoX.Models;
 
 
@@ -70,11 +69,9 @@ namespace Beltaro.BlocoX
 
                 try
                 {
-                    string sqlComando = sql;
-
-                    var lista = DadosAcesso.cnx.Query(sqlComando).ToList();
+                    var lista = DadosAcesso.cnx.Query(sql).ToList();
                     var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
-                    valorRetorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);
+                    valorRetorno = dsTransitoRetorno[0].RESULT;
 
                     // The temp table is only created and filled after the lock is granted, so a
                     // refused caller writes nothing to it.
@@ -109,11 +106,9 @@ namespace Beltaro.BlocoX
 
                 try
                 {
-                    StringBuilder cmdSQL = new StringBuilder(sql_Texto);
-
                     // Must run on the same connection that took the lock, because a session lock
                     // can only be released by its owning session.
-                    using (SqlCommand SQLCmd = new SqlCommand(cmdSQL.ToString(), DadosAcesso.cnx))
+                    using (SqlCommand SQLCmd = new SqlCommand(sql_Texto, DadosAcesso.cnx))
                     {
                         SQLCmd.CommandType = CommandType.Text;
                         SQLCmd.ExecuteNonQuery();
@@ -158,12 +153,10 @@ namespace Beltaro.BlocoX
 
             try
             {
-                string sqlComando = sql;
-
-                var lista = DadosAcesso.cnx.Query(sqlComando).ToList();
+                var lista = DadosAcesso.cnx.Query(sql).ToList();
                 var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
 
-                int retorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);
+                int retorno = dsTransitoRetorno[0].RESULT;
 
                 if (retorno == 0)
                 {
@@ -171,9 +164,7 @@ namespace Beltaro.BlocoX
                     // creating, reading and deleting it.
                     sql = "CREATE TABLE #temp_blocox(COD INT IDENTITY,COD_FILIAL CHAR(6), TERMINAL CHAR(3), ENVIANDO CHAR(1)) ";
 
-                    StringBuilder cmdSQL = new StringBuilder(sql);
-
-                    using (SqlCommand SQLCmd = new SqlCommand(cmdSQL.ToString(), DadosAcesso.cnx))
+                    using (SqlCommand SQLCmd = new SqlCommand(sql, DadosAcesso.cnx))
                     {
                         SQLCmd.CommandType = CommandType.Text;
                         SQLCmd.ExecuteNonQuery();
@@ -184,9 +175,7 @@ namespace Beltaro.BlocoX
                 // and land in the log below.
                 sql = "INSERT INTO #temp_blocox (COD_FILIAL, TERMINAL, ENVIANDO) VALUES (@codFilial, @terminal, 'S')";
 
-                StringBuilder cmdSQLInsert = new StringBuilder(sql);
-
-                using (SqlCommand SQLinsert = new SqlCommand(cmdSQLInsert.ToString(), DadosAcesso.cnx))
+                using (SqlCommand SQLinsert = new SqlCommand(sql, DadosAcesso.cnx))
                 {
                     SQLinsert.CommandType = CommandType.Text;
                     SQLinsert.Parameters.AddWithValue("@codFilial", DadosAcesso.strCodFilial ?? "");
@@ -228,12 +217,10 @@ namespace Beltaro.BlocoX
             //Verifica Se Temporaria Existe
             try
             {
-                string sqlComando = sql;
-
-                var lista = DadosAcesso.cnx.Query(sqlComando).ToList();
+                var lista = DadosAcesso.cnx.Query(sql).ToList();
                 var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
 
-                int retorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);
+                int retorno = dsTransitoRetorno[0].RESULT;
 
                 if (retorno == 1)
                 {
@@ -280,12 +267,10 @@ namespace Beltaro.BlocoX
 
             try
             {
-                string sqlComando = sql;
-
-                var lista = DadosAcesso.cnx.Query(sqlComando, new { codFilial = DadosAcesso.strCodFilial ?? "" }).ToList();
+                var lista = DadosAcesso.cnx.Query(sql, new { codFilial = DadosAcesso.strCodFilial ?? "" }).ToList();
                 var dsTransitoRetorno = lista.ConvertAll(dsSpGetAppLock);
 
-                int retorno = Convert.ToInt32(dsTransitoRetorno[0].RESULT);
+                int retorno = dsTransitoRetorno[0].RESULT;
 
                 return retorno;
 
