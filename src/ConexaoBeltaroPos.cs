@@ -32,13 +32,13 @@ namespace Beltaro.BlocoX
 
             // The string is rebuilt from the current settings on every call, so changes to
             // DadosAcesso take effect on the next connection.
-            var dataConnectinoString = ConnectionString(DadosAcesso.bWindowsAutentication,
+            var dataConnectionString = ConnectionString(DadosAcesso.bWindowsAutentication,
                 DadosAcesso.strUser,
                 DadosAcesso.strPassword,
                 DadosAcesso.strSource,
                 DadosAcesso.strCatalog);
 
-            connection.ConnectionString = dataConnectinoString;
+            connection.ConnectionString = dataConnectionString;
             return connection;
         }
 
@@ -49,9 +49,9 @@ namespace Beltaro.BlocoX
         /// <param name="strUser">Login do Usuario</param>
         /// <param name="strPassword">Senha</param>
         /// <param name="strSource">Fonte da Conexão</param>
-        /// <param name="strCalalog">Catalog da Conexão</param>
+        /// <param name="strCatalog">Catalog da Conexão</param>
         /// <returns>String de Conexão</returns>
-        public string ConnectionString(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCalalog)
+        public string ConnectionString(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCatalog)
         {
             // SqlConnectionStringBuilder quotes each value, so a semicolon or an equals sign inside
             // a value stays part of that value.
@@ -72,7 +72,7 @@ namespace Beltaro.BlocoX
             }
             connectString.DataSource = strSource ?? "";
             connectString.PersistSecurityInfo = false;
-            connectString.InitialCatalog = strCalalog ?? "";
+            connectString.InitialCatalog = strCatalog ?? "";
             return connectString.ConnectionString;
         }
     }
