@@ -24,7 +24,7 @@ namespace Beltaro.Inventory.Core.Domain
         /// <param name="commandTimeout"></param>
         /// <param name="commandType"></param>
         /// <returns></returns>
-        public static IEnumerable<T> Query<T>(this IDbConnection cnn, string sql, object param = null, IDbTransaction transaction = null, bool buffered = true, int? commandTimeout = (int?)null, CommandType? commandType = (CommandType?)null)
+        public static IEnumerable<T> Query<T>(this IDbConnection cnn, string sql, object param = null, IDbTransaction transaction = null, bool buffered = true, int? commandTimeout = null, CommandType? commandType = null)
         {
             // The results are always materialised into a list, so buffered=false still loads every
             // row before trimming.
