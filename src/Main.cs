@@ -639,15 +639,15 @@ namespace Beltaro.BlocoX
                     {
                         retornoFuncao = (int)reducaoZ.Status;
                         
-                        if (retornoFuncao ==0)
+                        if (retornoFuncao == (int)SituacaoProcessamento.Aguardando)
                         {
                             if (reducaoZ.Mensagem.Contains("sucesso") || reducaoZ.Mensagem.Contains("Sucesso"))
                             {
-                                retornoFuncao = 2;
+                                retornoFuncao = (int)SituacaoProcessamento.ProcessadoComSucesso;
                             }
                         }
 
-                        if (retornoFuncao == 0)
+                        if (retornoFuncao == (int)SituacaoProcessamento.Aguardando)
                         {
                             if (reducaoZ.Mensagem.Contains("Erros") || reducaoZ.Mensagem.Contains("Erro"))
                             {
@@ -657,7 +657,7 @@ namespace Beltaro.BlocoX
                                 }
                                 else
                                 {
-                                    retornoFuncao = 9;
+                                    retornoFuncao = (int)SituacaoProcessamento.ProcessadoComErro;
                                     situacao = 5;
                                 }
                             }
@@ -742,15 +742,15 @@ namespace Beltaro.BlocoX
                     {
                         retornoFuncao = (int)estoque.Status;
 
-                        if (retornoFuncao ==0)
+                        if (retornoFuncao == (int)SituacaoProcessamento.Aguardando)
                         {
                             if (estoque.Mensagem.Contains("sucesso") || estoque.Mensagem.Contains("Sucesso"))
                             {
-                                retornoFuncao = 2;
+                                retornoFuncao = (int)SituacaoProcessamento.ProcessadoComSucesso;
                             }
                         }
 
-                        if (retornoFuncao == 0)
+                        if (retornoFuncao == (int)SituacaoProcessamento.Aguardando)
                         {
                             if (estoque.Mensagem.Contains("Erros") || estoque.Mensagem.Contains("Erro"))
                             {
@@ -760,7 +760,7 @@ namespace Beltaro.BlocoX
                                 }
                                 else
                                 {
-                                    retornoFuncao = 9;
+                                    retornoFuncao = (int)SituacaoProcessamento.ProcessadoComErro;
                                     situacao = 5;
                                 }
                             }
@@ -790,16 +790,16 @@ namespace Beltaro.BlocoX
             {
                 switch (retornoFuncao)
                 {
-                    case 0:
+                    case (int)SituacaoProcessamento.Aguardando:
                         retornoMsg = "O XML da Reduçaõ Z está aguardando para ser enviado, será necessário consultar novamente";
                         break;
-                    case 1:
+                    case (int)SituacaoProcessamento.EmProcessamento:
                         retornoMsg = "O XML da Reduçaõ Z está em processamento, será necessário consultar novamente.";
                         break;
-                    case 2:
+                    case (int)SituacaoProcessamento.ProcessadoComSucesso:
                         retornoMsg = "O XML Reduçaõ Z foi enviado e aceito com sucesso pela SEFAZ";
                         break;
-                    case 9:
+                    case (int)SituacaoProcessamento.ProcessadoComErro:
                         retornoMsg = "Erro. Arquivo XML da Redução Z foi rejeitado pela SEFAZ. O usuário terá que gerá-lo novamente";
                         break;
                     case 999:
@@ -813,16 +813,16 @@ namespace Beltaro.BlocoX
             {
                 switch (retornoFuncao)
                 {
-                    case 0:
+                    case (int)SituacaoProcessamento.Aguardando:
                         retornoMsg = "O XML do Estoque Mensal está aguardando para ser enviado, será necessário consultar novamente";
                         break;
-                    case 1:
+                    case (int)SituacaoProcessamento.EmProcessamento:
                         retornoMsg = "O XML do Estoque Mensal está em processamento, será necessário consultar novamente.";
                         break;
-                    case 2:
+                    case (int)SituacaoProcessamento.ProcessadoComSucesso:
                         retornoMsg = "O XML do Estoque Mensal foi enviado e aceito com sucesso pela SEFAZ";
                         break;
-                    case 9:
+                    case (int)SituacaoProcessamento.ProcessadoComErro:
                         retornoMsg = "Erro. Arquivo XML do Estoque Mensal foi rejeitado pela SEFAZ. O usuário terá que gerá-lo novamente";
                         break;
                     case 999:
@@ -833,17 +833,17 @@ namespace Beltaro.BlocoX
                 }
             }
 
-            if (retornoFuncao == 0 || retornoFuncao == 1)
+            if (retornoFuncao == (int)SituacaoProcessamento.Aguardando || retornoFuncao == (int)SituacaoProcessamento.EmProcessamento)
             {
                 strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 2, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                 situacao = 2;
             }
-            if (retornoFuncao == 9)
+            if (retornoFuncao == (int)SituacaoProcessamento.ProcessadoComErro)
             {
                 strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 5, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                 situacao = 5;
             }
-            if (retornoFuncao == 2)
+            if (retornoFuncao == (int)SituacaoProcessamento.ProcessadoComSucesso)
             {
                 strUpdate = "UPDATE DBO.BLOCOX_CONTROLE_GERA_XML SET SITUACAO = 6, DATA_PARA_TRANSFERENCIA = GETDATE() WHERE ID_BLOCOX = " + _dadosAcesso.intIdBlocox;
                 situacao = 6;
@@ -865,7 +865,7 @@ namespace Beltaro.BlocoX
                 go.LoadUpdate(strUpdate);
             }
 
-            if (retornoFuncao == 2)
+            if (retornoFuncao == (int)SituacaoProcessamento.ProcessadoComSucesso)
             {
                 string msg2 = "";
                 if (tipoArquivo == "RZ")
