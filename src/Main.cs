@@ -240,15 +240,15 @@ namespace Beltaro.BlocoX
                         DateTime dataInicioEstoque = DateTime.Now;
                         int meses = (dataInicioEstoque.Year - _dadosAcesso.dtInicioRz.Year) * 12 + dataInicioEstoque.Month - _dadosAcesso.dtInicioRz.Month;
 
-                        string strDtHoje = "";
-                        strDtHoje = _dadosAcesso.dtInicioRz.AddMonths(+1).ToString("yyyy-MM-dd");
+                        string strDtEstoque = "";
+                        strDtEstoque = _dadosAcesso.dtInicioRz.AddMonths(+1).ToString("yyyy-MM-dd");
 
                         for (int i = 0; i < meses; i++)
                         {
-                            strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_ESTOQUE '" + _dadosAcesso.strCodFilial + "', '" + strDtHoje + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
+                            strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_ESTOQUE '" + _dadosAcesso.strCodFilial + "', '" + strDtEstoque + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
                             go.LoadInsert(strUpdate);
-                            DateTime data = Convert.ToDateTime(strDtHoje);
-                            strDtHoje = data.AddMonths(+1).ToString("yyyy-MM-dd");
+                            DateTime data = Convert.ToDateTime(strDtEstoque);
+                            strDtEstoque = data.AddMonths(+1).ToString("yyyy-MM-dd");
                         }
                     }
                     else
@@ -257,14 +257,14 @@ namespace Beltaro.BlocoX
                         DateTime dataUltimoEstoque = Convert.ToDateTime(strDtInicioRz);
                         int meses = (dataInicioEstoque.Year - dataUltimoEstoque.Year) * 12 + dataInicioEstoque.Month - dataUltimoEstoque.Month;
 
-                        string strDtHoje = "";
-                        strDtHoje = Convert.ToDateTime(strDtInicioRz).AddMonths(+1).ToString("yyyy-MM-dd");
+                        string strDtEstoque = "";
+                        strDtEstoque = Convert.ToDateTime(strDtInicioRz).AddMonths(+1).ToString("yyyy-MM-dd");
                         for (int i = 0; i < meses; i++)
                         {
-                            strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_ESTOQUE '" + _dadosAcesso.strCodFilial + "', '" + strDtHoje + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
+                            strUpdate = "EXEC DBO.LX_BLOCOX_GERA_XML_ESTOQUE '" + _dadosAcesso.strCodFilial + "', '" + strDtEstoque + "', '" + _dadosAcesso.strVersaoApp + "', '" + _dadosAcesso.strNumeroCredenciamento + "'";
                             go.LoadInsert(strUpdate);
-                            DateTime data = Convert.ToDateTime(strDtHoje);
-                            strDtHoje = data.AddMonths(+1).ToString("yyyy-MM-dd");
+                            DateTime data = Convert.ToDateTime(strDtEstoque);
+                            strDtEstoque = data.AddMonths(+1).ToString("yyyy-MM-dd");
                         }
                     }
                     SpGetAppLock gs = new SpGetAppLock(_dadosAcesso);
@@ -508,8 +508,8 @@ namespace Beltaro.BlocoX
                             {
                                 int posIni = parametros.xml.IndexOf("DataReferenciaFinal", parametros.xml.IndexOf(">") + 1) + 19;
 
-                                string dtVenda = parametros.xml.Substring(posIni + 1, parametros.xml.IndexOf(">", posIni + 1) - posIni - 22);
-                                if (Convert.ToDateTime(dtVenda) < Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd")))
+                                string dtReferenciaFinal = parametros.xml.Substring(posIni + 1, parametros.xml.IndexOf(">", posIni + 1) - posIni - 22);
+                                if (Convert.ToDateTime(dtReferenciaFinal) < Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd")))
                                 {
                                     EnviaArquivo(parametros);
                                 }
