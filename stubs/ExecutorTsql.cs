@@ -45,8 +45,11 @@ namespace Beltaro.BlocoX.Stubs
         private readonly Dictionary<string, NpgsqlParameter> variaveis;
         private readonly List<Resultado> resultados = new List<Resultado>();
         private string sql;
-        private List<string> t;
-        private List<int> s;
+        private List<string> tokens;
+        /// <summary>
+        /// Where each word stands in tokens: every token but whitespace and comments.
+        /// </summary>
+        private List<int> palavras;
 
         public ExecutorTsql(NpgsqlConnection pg, Dictionary<string, NpgsqlParameter> variaveis)
         {
@@ -57,26 +60,26 @@ namespace Beltaro.BlocoX.Stubs
         public List<Resultado> Executar(string sql)
         {
             this.sql = sql;
-            t = Lexico.Matches(sql).Select(m => m.Value).ToList();
-            s = Enumerable.Range(0, t.Count).Where(i => !(char.IsWhiteSpace(t[i][0]) || t[i].StartsWith("--") || t[i].StartsWith("/*"))).ToList();
-            if (s.Count > 0 && Palavra(0) == "DECLARE")
+            tokens = Lexico.Matches(sql).Select(m => m.Value).ToList();
+            palavras = Enumerable.Range(0, tokens.Count).Where(i => !(char.IsWhiteSpace(tokens[i][0]) || tokens[i].StartsWith("--") || tokens[i].StartsWith("/*"))).ToList();
+            if (palavras.Count > 0 && Palavra(0) == "DECLARE")
             {
                 int i = 0;
-                while (i < s.Count)
+                while (i < palavras.Count)
                 {
                     Instrucao(ref i, true);
                 }
             }
-            else if (s.Count > 0)
+            else if (palavras.Count > 0)
             {
-                Comando(0, s.Count);
+                Comando(0, palavras.Count);
             }
             return resultados;
         }
 
         private string Palavra(int i)
         {
-            return t[s[i]].ToUpperInvariant();
+            return tokens[palavras[i]].ToUpperInvariant();
         }
 
         private void Instrucao(ref int i, bool executar)
@@ -92,18 +95,18 @@ namespace Beltaro.BlocoX.Stubs
                     i++;
                     while (true)
                     {
-                        string nome = t[s[i]];
+                        string nome = tokens[palavras[i]];
                         string tipo = Palavra(i + 1);
                         i += 2;
-                        if (i < s.Count && t[s[i]] == "(")
+                        if (i < palavras.Count && tokens[palavras[i]] == "(")
                         {
-                            i = s.FindIndex(i, p => t[p] == ")") + 1;
+                            i = palavras.FindIndex(i, p => tokens[p] == ")") + 1;
                         }
                         if (executar)
                         {
                             variaveis[nome] = new NpgsqlParameter { NpgsqlDbType = TipoDeclarado(tipo), Value = DBNull.Value };
                         }
-                        if (i < s.Count && t[s[i]] == ",")
+                        if (i < palavras.Count && tokens[palavras[i]] == ",")
                         {
                             i++;
                             continue;
@@ -115,7 +118,7 @@ namespace Beltaro.BlocoX.Stubs
                         i = Fim(a + 1, k);
                         bool condicao = executar && Convert.ToInt32(Escalar("SELECT CASE WHEN " + Traduzir(a + 1, i, out List<NpgsqlParameter> ps) + " THEN 1 ELSE 0 END", ps)) == 1;
                         Instrucao(ref i, condicao);
-                        if (i < s.Count && Palavra(i) == "ELSE")
+                        if (i < palavras.Count && Palavra(i) == "ELSE")
                         {
                             i++;
                             Instrucao(ref i, executar && !condicao);
@@ -132,9 +135,9 @@ namespace Beltaro.BlocoX.Stubs
                     return;
                 case "SET":
                     i = Fim(a + 1, k);
-                    if (executar && t[s[a + 1]].StartsWith("@"))
+                    if (executar && tokens[palavras[a + 1]].StartsWith("@"))
                     {
-                        Atribuir(t[s[a + 1]], Escalar("SELECT " + Traduzir(a + 3, i, out List<NpgsqlParameter> ps), ps));
+                        Atribuir(tokens[palavras[a + 1]], Escalar("SELECT " + Traduzir(a + 3, i, out List<NpgsqlParameter> ps), ps));
                     }
                     return;
                 default:
@@ -153,7 +156,7 @@ namespace Beltaro.BlocoX.Stubs
         private int Fim(int i, string k)
         {
             int nivel = 0;
-            for (; i < s.Count; i++)
+            for (; i < palavras.Count; i++)
             {
                 string p = Palavra(i);
                 if (p == "(" || p == "CASE")
@@ -180,7 +183,7 @@ namespace Beltaro.BlocoX.Stubs
             {
                 Exec(a + 1, b);
             }
-            else if (k == "SELECT" && b > a + 2 && t[s[a + 1]].StartsWith("@") && t[s[a + 2]] == "=")
+            else if (k == "SELECT" && b > a + 2 && tokens[palavras[a + 1]].StartsWith("@") && tokens[palavras[a + 2]] == "=")
             {
                 // SELECT @v = expressão [, @w = expressão] ...: the last row's values go to the variables.
                 List<string> destinos = new List<string>();
@@ -188,12 +191,12 @@ namespace Beltaro.BlocoX.Stubs
                 int nivel = 0;
                 for (int i = a + 1; i < b; i++)
                 {
-                    string p = t[s[i]];
+                    string p = tokens[palavras[i]];
                     nivel += p == "(" ? 1 : p == ")" ? -1 : 0;
-                    if (nivel == 0 && (i == a + 1 || t[s[i - 1]] == ",") && p.StartsWith("@") && t[s[i + 1]] == "=")
+                    if (nivel == 0 && (i == a + 1 || tokens[palavras[i - 1]] == ",") && p.StartsWith("@") && tokens[palavras[i + 1]] == "=")
                     {
                         destinos.Add(p);
-                        pulados.UnionWith(Enumerable.Range(s[i], s[i + 1] - s[i] + 1));
+                        pulados.UnionWith(Enumerable.Range(palavras[i], palavras[i + 1] - palavras[i] + 1));
                     }
                 }
                 Resultado r = Rodar(Traduzir(a, b, out ps, pulados), ps, false);
@@ -214,16 +217,16 @@ namespace Beltaro.BlocoX.Stubs
         private void Exec(int a, int b)
         {
             string retorno = null;
-            if (b > a + 1 && t[s[a]].StartsWith("@") && t[s[a + 1]] == "=")
+            if (b > a + 1 && tokens[palavras[a]].StartsWith("@") && tokens[palavras[a + 1]] == "=")
             {
-                retorno = t[s[a]];
+                retorno = tokens[palavras[a]];
                 a += 2;
             }
-            while (b > a + 1 && t[s[b - 1]] == ";")
+            while (b > a + 1 && tokens[palavras[b - 1]] == ";")
             {
                 b--;
             }
-            string nome = t[s[a]];
+            string nome = tokens[palavras[a]];
             string procedimento = nome.ToUpperInvariant().Substring(nome.LastIndexOf('.') + 1);
             int codigo = 0;
             if (procedimento == "SP_GETAPPLOCK" || procedimento == "SP_RELEASEAPPLOCK")
@@ -231,12 +234,12 @@ namespace Beltaro.BlocoX.Stubs
                 Dictionary<string, object> argumentos = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 for (int i = a + 1; i + 2 < b; i++)
                 {
-                    if (t[s[i]].StartsWith("@") && t[s[i + 1]] == "=")
+                    if (tokens[palavras[i]].StartsWith("@") && tokens[palavras[i + 1]] == "=")
                     {
-                        string v = t[s[i + 2]];
-                        argumentos[t[s[i]]] = v.StartsWith("'") ? v.Substring(1, v.Length - 2).Replace("''", "'")
+                        string v = tokens[palavras[i + 2]];
+                        argumentos[tokens[palavras[i]]] = v.StartsWith("'") ? v.Substring(1, v.Length - 2).Replace("''", "'")
                             : v.StartsWith("@") ? variaveis[v].Value
-                            : v == "-" ? -int.Parse(t[s[i + 3]]) : (object)int.Parse(v);
+                            : v == "-" ? -int.Parse(tokens[palavras[i + 3]]) : (object)int.Parse(v);
                     }
                 }
                 List<NpgsqlParameter> recurso = new List<NpgsqlParameter> { new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Text, Value = argumentos["@Resource"] } };
@@ -275,9 +278,9 @@ namespace Beltaro.BlocoX.Stubs
             ps = new List<NpgsqlParameter>();
             Dictionary<string, int> posicoes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             StringBuilder texto = new StringBuilder();
-            for (int r = s[a]; r <= s[b - 1]; r++)
+            for (int r = palavras[a]; r <= palavras[b - 1]; r++)
             {
-                string x = t[r];
+                string x = tokens[r];
                 if (pulados != null && pulados.Contains(r))
                 {
                     continue;
