@@ -8,7 +8,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using Dapper;
 using Beltaro.BlocoX.Transmissao.BeltaroPOS.DTOs;
-using Beltaro.BlocoX.Transmissao.BeltaroPOS.Interfaces;
 using Beltaro.BlocoX.Transmissao.BeltaroPOS.TiposDeArquivoBlocoX;
 using Beltaro.BlocoX.Transmissao.BeltaroPOS;
 using Beltaro.BlocoX.Models;
